@@ -1,0 +1,148 @@
+using UnityEngine;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using SydeTo;
+
+namespace  _FirebaseImpl.Google
+{
+	// Let you mimic FB's Task.ContinueOnMainThread
+	public static class AsyncCallbackMgr
+	{
+		/// <summary>
+		/// Must run on the main thread. Without the Checker object, queued actions never execute.
+		/// </summary>
+		public static void ForceInit() 
+        {
+			var inst = UnityEngine.Object.FindObjectOfType<Checker>();
+			if (inst == null) {
+				new GameObject("AsyncCallbackMgr", typeof(Checker));
+			}
+		}
+		
+		/// <summary>
+		/// timeOut is in seconds. If positive, continueWith runs after that delay even when the
+		/// task is unfinished. If 0 or less, it waits for completion.
+		/// </summary>
+		public static void ContinueOnMainThreadWith(this Task task, Action<Task> continueWith, int timeOut = 15) 
+        {
+			task.ContinueOnMainThreadWithInternal(()=> {
+				continueWith(task);
+			}, timeOut);
+		}
+
+		public static void ContinueOnMainThreadWith<T>(this Task<T> task, Action<Task<T>> continueWith, int timeOut = 15) 
+        {
+			task.ContinueOnMainThreadWithInternal(()=> {
+				continueWith(task);
+			}, timeOut);
+		}
+
+		private class Checker : MonoBehaviour 
+		{
+			private Queue<Action> tempQueue = new Queue<Action>();
+			private List<int> timedOutTasks = new List<int>(); // per-frame temp storage
+
+			private void Awake() 
+			{
+				// Keeps the pump alive across scene loads.
+				GameObject.DontDestroyOnLoad(gameObject);
+			}
+			
+			private void Update() 
+			{
+				var now = DateTime.Now;
+
+				lock (actionsByTaskHash) {	
+					foreach(var kv in actionsByTaskHash) {
+						// timed out			
+						if (kv.Value.TimeOutTime < now) {
+							lock (queuedActions) {
+								queuedActions.Enqueue(kv.Value.Action);
+							}
+							timedOutTasks.Add(kv.Key);	
+						}
+					}
+					// Removal happens after enumeration because the dictionary can't change while
+					// it is being iterated.
+					foreach (var h in timedOutTasks) {
+						actionsByTaskHash.Remove(h);
+					}
+				}
+				timedOutTasks.Clear();
+
+				// there is a potential deadlock issue for single locking
+				lock (queuedActions) {
+					while (queuedActions.Count > 0) {
+						tempQueue.Enqueue(queuedActions.Dequeue());
+					}				
+				}
+				// Actions run outside the lock, so a callback may call Enqueue without blocking.
+				while (tempQueue.Count > 0) {
+					tempQueue.Dequeue()();
+				}
+			}
+		}
+		
+		private struct ActionEntry
+		{
+			public Action Action;
+			public DateTime TimeOutTime;
+		}
+
+		public static void Enqueue(Action action) 
+		{
+			lock (queuedActions) {
+				queuedActions.Enqueue(action);
+			}
+		}
+
+		private static void ContinueOnMainThreadWithInternal(this Task task, Action continueWith, int timeOut = 15) 
+		{
+			if (timeOut > 0) 
+			{
+				// Entries are keyed by the task's hash code. Registering the same task again
+				// overwrites its earlier entry.
+				var hash = task.GetHashCode();
+				var ae = new ActionEntry()
+				{
+					Action = continueWith,
+					TimeOutTime = DateTime.Now + new TimeSpan(0, 0, timeOut)
+				};
+
+				lock (actionsByTaskHash) {
+					actionsByTaskHash[hash] = ae;
+				}
+
+				task.ContinueWith((t)=> 
+				{
+					lock (actionsByTaskHash) {
+						ActionEntry v;
+						// Whichever of completion or timeout removes the entry first enqueues the
+						// action, so it runs once.
+						if (actionsByTaskHash.TryGetValue(hash, out v)) {
+							actionsByTaskHash.Remove(hash);
+							lock (queuedActions) {
+								queuedActions.Enqueue(ae.Action);
+							}
+						}
+					}
+				});
+			}
+			else 
+			{
+				task.ContinueWith((t)=>  {
+					lock (queuedActions) {
+						queuedActions.Enqueue(continueWith);
+					}
+				});
+			}
+		}	
+
+		/// <summary>
+		/// Lock order is always actionsByTaskHash, then queuedActions.
+		/// </summary>
+		private static Queue<Action> queuedActions = new Queue<Action>();
+		private static Dictionary<int, ActionEntry> actionsByTaskHash = new Dictionary<int, ActionEntry>();
+	}
+}
