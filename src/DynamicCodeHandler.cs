@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
-using SydeTo;
-using SydeTo.MiniJSON;
+using EvFirebase;
+using EvFirebase.MiniJSON;
 
 public class DynamicCodeHandler : MonoBehaviour {
     [SerializeField] private List<GameObject> cells;

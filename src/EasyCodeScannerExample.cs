@@ -1,5 +1,4 @@
 using UnityEngine;
-using EasyMobile;
 
 public class EasyCodeScannerExample : MonoBehaviour 
 {

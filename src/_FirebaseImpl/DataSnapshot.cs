@@ -3,8 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-using SydeTo;
-using SydeTo.MiniJSON;
+using EvFirebase;
+using EvFirebase.MiniJSON;
 
 
 namespace _FirebaseImpl

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using System.Runtime.Remoting.Proxies;
-using System.Runtime.Remoting.Messaging;
 using EvFirebase;
 using EvFirebase.MiniJSON;
 
@@ -433,8 +431,19 @@ namespace _FirebaseImpl.Google
         });
     }
 
+    /// <summary>
+    /// func gets the current value as JSON ("null" when none) and returns the new value's JSON;
+    /// the SDK may call it again when the value changed meanwhile.
+    /// </summary>
     public void RunJsonTransaction(Func<string, string> func, Action<IDatabaseReference, DatabaseError> onComplete) {
-            Debug.LogError("RunJsonTransation not implemented!");
+        AsyncCallbackMgr.ContinueOnMainThreadWith(RefObj.RunTransaction((data) => {
+            data.Value = Json.Deserialize(func(Json.Serialize(data.Value)));
+            return Firebase.Database.TransactionResult.Success(data);
+        }), (task) => {
+            if (onComplete != null) {
+                onComplete(this, DatabaseUtil.GetError(task));
+            }
+        });
     }
 
         public override string ToString()

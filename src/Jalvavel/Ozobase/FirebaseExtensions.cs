@@ -1,7 +1,7 @@
 using Jalvavel;
-using Jalvavel.EvFirebase;
+using EvFirebase;
 using Jalvavel.Ozobase;
-using Jalvavel.EvFirebase.MiniJSON;
+using EvFirebase.MiniJSON;
 using Newtonsoft.Json;
 using System;
 using System.Collections;

@@ -63,8 +63,8 @@ namespace Jalvavel.Ozobase
             // rebuilding the query.
             FirebaseChildSubscriptions<ViewAttributes>.Subscribe(
                 query:      SubscribeToListQuery(list, limit),
-                id:         list.ToString(),
-                onUpdate:   onUpdate);
+                key:        list.ToString(),
+                action:     onUpdate);
         }
 
         public void UnSubscribeFromList(Lists list, Action<DatabaseChildUpdateTypes, string, ViewAttributes, string> onUpdate)
@@ -120,7 +120,7 @@ namespace Jalvavel.Ozobase
                         if(onComplete != null)
                             onComplete(null);                
                     }
-                 }, forceOffline: false);
+                 }, skipLambda: false);
         }
 
         public void Create(Types type, string contentId, string name, string description, byte[] content, Action<string> onComplete)
@@ -153,7 +153,7 @@ namespace Jalvavel.Ozobase
                         onComplete(false);
                     }
                 },
-            forceOffline: false);
+            skipLambda: false);
         }
 
         public void Share(string contentId, IEnumerable<string> shareWithIds, string name, string description, IEnumerable<Lists> lists, Action<bool> onComplete)

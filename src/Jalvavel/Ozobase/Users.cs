@@ -1,4 +1,4 @@
-using Jalvavel.EvFirebase;
+using EvFirebase;
 using Jalvavel.Ozobase;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using Firebase;
-using SydeTo;
+using EvFirebase;
 
 
 namespace _FirebaseImpl.Google
@@ -22,7 +22,7 @@ namespace _FirebaseImpl.Google
 		/// Must run on the main thread. It creates the callback pump that later async results
 		/// depend on.
 		/// </summary>
-		public static IApp Create(SydeTo.AppOptions options) {
+		public static IApp Create(EvFirebase.AppOptions options) {
 			AsyncCallbackMgr.ForceInit();
 
 			var gcmSenderId = options.GcmSenderId;

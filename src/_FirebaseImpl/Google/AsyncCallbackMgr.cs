@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using SydeTo;
+using EvFirebase;
 
 namespace  _FirebaseImpl.Google
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 
-using SydeTo;
+using EvFirebase;
 
 
 namespace _FirebaseImpl.Google

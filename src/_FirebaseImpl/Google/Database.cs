@@ -1,6 +1,6 @@
 using UnityEngine;
 using Firebase;
-using SydeTo;
+using EvFirebase;
 
 
 namespace _FirebaseImpl.Google
@@ -53,7 +53,7 @@ namespace _FirebaseImpl.Google
 			// Error is the fallback for every LogLevels value except Warn, Info and Debug.
 			Firebase.LogLevel fbLogLevel = Firebase.LogLevel.Error;
 			switch(logLevel) {
-				case LogLevels.Warn:
+				case LogLevels.Warning:
 					fbLogLevel = Firebase.LogLevel.Warning;
 					break;
 				case LogLevels.Info:

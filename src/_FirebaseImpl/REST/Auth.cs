@@ -28,7 +28,7 @@ namespace _FirebaseImpl.REST
         
         public static IAuth Inst
         {
-            get { return App.Inst.GetInterface<Auth>(); }
+            get { return ((App)App.Inst).GetInterface<Auth>(); }
         }
         public static IAuth GetInst(IApp app)
         {

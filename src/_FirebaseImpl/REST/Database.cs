@@ -8,7 +8,7 @@ namespace _FirebaseImpl.REST
     {
         public static IDatabase Inst
         {
-            get { return App.Inst.GetInterface<Database>(); }
+            get { return ((App)App.Inst).GetInterface<Database>(); }
         }
         public static IDatabase GetInst(IApp app)
         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Text;
 
-using SydeTo;
+using EvFirebase;
 
 using OrdDict = System.Collections.Generic.Dictionary<string, object>;
 
@@ -164,13 +164,13 @@ namespace _FirebaseImpl.REST
                 // other request here.
                 RequestQueue.Enqueue(delegate ()
                 {
-                    Http.RequestWithAuth(Http.Methods.GET, this.Url, null, this.AuthToken, delegate (Http.Result result)
+                    Http.RequestWithAuth(Http.Methods.GET, this.Url + HttpUtil.UrlParams(queryParams), null, this.AuthToken, delegate (Http.Result result)
                     {
                         if (onValue != null)
                         {
                             if (result.Success)
                             {
-                                onValue(new DataSnapshot(Path.Key, SydeTo.MiniJSON.Json.Deserialize(result.Text)), null);
+                                onValue(new DataSnapshot(Path.Key, EvFirebase.MiniJSON.Json.Deserialize(result.Text)), null);
                             }
                             else
                             {
@@ -203,17 +203,17 @@ namespace _FirebaseImpl.REST
         {
             // The bound is JSON-serialized, so the string "a" is sent with quotes and the number 5
             // without.
-            return new DatabaseQuery(AppInst, Path, Util.DictPlus(queryParams, "startAt", SydeTo.MiniJSON.Json.Serialize(obj)));
+            return new DatabaseQuery(AppInst, Path, Util.DictPlus(queryParams, "startAt", EvFirebase.MiniJSON.Json.Serialize(obj)));
         }
 
         public IDatabaseQuery EndAt(object obj)
         {
-            return new DatabaseQuery(AppInst, Path, Util.DictPlus(queryParams, "endAt", SydeTo.MiniJSON.Json.Serialize(obj)));
+            return new DatabaseQuery(AppInst, Path, Util.DictPlus(queryParams, "endAt", EvFirebase.MiniJSON.Json.Serialize(obj)));
         }
 
         public IDatabaseQuery EqualTo(object obj)
         {
-            return new DatabaseQuery(AppInst, Path, Util.DictPlus(queryParams, "equalTo", SydeTo.MiniJSON.Json.Serialize(obj)));
+            return new DatabaseQuery(AppInst, Path, Util.DictPlus(queryParams, "equalTo", EvFirebase.MiniJSON.Json.Serialize(obj)));
         }
 
         public IDatabaseQuery LimitToFirst(int limit)
@@ -442,7 +442,7 @@ namespace _FirebaseImpl.REST
 
         private static ResultOfUpdate ParseChangeMessage(string json)
         {
-            OrdDict parsed = SydeTo.MiniJSON.Json.Deserialize(json) as OrdDict;
+            OrdDict parsed = EvFirebase.MiniJSON.Json.Deserialize(json) as OrdDict;
 
             ResultOfUpdate result = new ResultOfUpdate();
             // Throws if the message is not a JSON object with a path key.

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Text;
 
-using SydeTo;
+using EvFirebase;
 using UnityEngine;
 
 

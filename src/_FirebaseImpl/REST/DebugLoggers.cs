@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using SydeTo;
+using EvFirebase;
 
 namespace _FirebaseImpl.REST
 {

@@ -1,5 +1,5 @@
 using System;
-using SydeTo;
+using EvFirebase;
 
 
 namespace _FirebaseImpl.REST
@@ -60,7 +60,7 @@ namespace _FirebaseImpl.REST
             var children = changes.ChildJsonValues;
             if(children != null)
             {
-                ((DatabaseReference)Database.GetInst(app)).UpdateJsonChildrenNow(children);
+                ((DatabaseReference)Database.GetInst(app).RootReference).UpdateJsonChildrenNow(children);
                 changes.Value = null;
                 if(onComplete != null) { onComplete(true); }
             }

@@ -1,0 +1,210 @@
+// Stand-in for the Firebase SDK's sign-in client (namespace Firebase.Auth): users per app, kept in the store of
+// the app's database URL (so they are saved with it); errors as faulted tasks carrying FirebaseException with
+// the service's messages. A password-reset e-mail is only printed.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Firebase.Database;
+using Newtonsoft.Json.Linq;
+
+namespace Firebase.Auth
+{
+    internal enum AuthError { Failure = 1, UserNotFound, WrongPassword, EmailAlreadyInUse, WeakPassword }
+
+    public interface IUserInfo
+    {
+        string DisplayName { get; }
+        string Email { get; }
+        Uri PhotoUrl { get; }
+        string ProviderId { get; }
+        string UserId { get; }
+    }
+
+    public class FirebaseUser : IUserInfo
+    {
+        readonly FirebaseAuth auth;
+
+        internal FirebaseUser(FirebaseAuth auth, string uid, JObject record)
+        {
+            this.auth = auth;
+            UserId = uid;
+            Email = (string)record["email"];
+            IsAnonymous = (bool?)record["anonymous"] == true;
+        }
+
+        public string UserId { get; private set; }
+        public string Email { get; private set; }
+        /// <summary>No profile is ever set through this stand-in.</summary>
+        public string DisplayName { get { return null; } }
+        public Uri PhotoUrl { get { return null; } }
+        public string ProviderId { get { return "firebase"; } }
+        public bool IsAnonymous { get; private set; }
+        /// <summary>No verification e-mail is ever sent, so no address is verified.</summary>
+        public bool IsEmailVerified { get { return false; } }
+
+        /// <summary>Deletes the account (and signs it out when it is the current user).</summary>
+        public Task DeleteAsync() { return auth.Delete(this); }
+
+        /// <summary>Reads the account again; fails when it no longer exists.</summary>
+        public Task ReloadAsync()
+        {
+            var record = auth.Record(UserId);
+            if (record == null)
+                return Task.FromException(FirebaseAuth.Error(AuthError.UserNotFound));
+            Email = (string)record["email"];
+            return Task.CompletedTask;
+        }
+    }
+
+    public sealed class FirebaseAuth
+    {
+        static readonly Dictionary<FirebaseApp, FirebaseAuth> instances = new Dictionary<FirebaseApp, FirebaseAuth>();
+        readonly DatabaseStore store;
+
+        FirebaseAuth(FirebaseApp app) { App = app; store = app.Store; }
+
+        public FirebaseApp App { get; private set; }
+        public FirebaseUser CurrentUser { get; private set; }
+        /// <summary>Raised on every sign-in and sign-out.</summary>
+        public event EventHandler StateChanged;
+
+        public static FirebaseAuth DefaultInstance { get { return GetAuth(FirebaseApp.DefaultInstance); } }
+
+        public static FirebaseAuth GetAuth(FirebaseApp app)
+        {
+            lock (instances)
+            {
+                FirebaseAuth auth;
+                if (!instances.TryGetValue(app, out auth))
+                    instances[app] = auth = new FirebaseAuth(app);
+                return auth;
+            }
+        }
+
+        internal static FirebaseException Error(AuthError code)
+        {
+            switch (code)
+            {
+                case AuthError.UserNotFound: return new FirebaseException((int)code, "There is no user record corresponding to this identifier. The user may have been deleted.");
+                case AuthError.WrongPassword: return new FirebaseException((int)code, "The password is invalid or the user does not have a password.");
+                case AuthError.EmailAlreadyInUse: return new FirebaseException((int)code, "The email address is already in use by another account.");
+                case AuthError.WeakPassword: return new FirebaseException((int)code, "The given password is invalid. [ Password should be at least 6 characters ]");
+                default: return new FirebaseException((int)code, "An internal error has occurred.");
+            }
+        }
+
+        static string Hash(string password)
+        {
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? "")));
+        }
+
+        internal JObject Record(string uid)
+        {
+            lock (store.Sync)
+                return store.Users[uid] as JObject;
+        }
+
+        JProperty FindByEmail(string email)
+        {
+            return store.Users.Properties().FirstOrDefault(p => string.Equals((string)p.Value["email"], email, StringComparison.OrdinalIgnoreCase));
+        }
+
+        Task<FirebaseUser> SignedIn(string uid, JObject record)
+        {
+            CurrentUser = new FirebaseUser(this, uid, record);
+            RaiseStateChanged();
+            return Task.FromResult(CurrentUser);
+        }
+
+        void RaiseStateChanged()
+        {
+            var handler = StateChanged;
+            if (handler != null)
+                handler(this, EventArgs.Empty);
+        }
+
+        JObject AddUser(string uid, JObject record)
+        {
+            lock (store.Sync)
+            {
+                store.Users[uid] = record;
+                store.Save();
+            }
+            return record;
+        }
+
+        static string NewUid()
+        {
+            const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+            return new string(Enumerable.Range(0, 28).Select(_ => chars[RandomNumberGenerator.GetInt32(chars.Length)]).ToArray());
+        }
+
+        public Task<FirebaseUser> CreateUserWithEmailAndPasswordAsync(string email, string password)
+        {
+            string uid = NewUid();
+            JObject record;
+            lock (store.Sync)
+            {
+                if (FindByEmail(email) != null)
+                    return Task.FromException<FirebaseUser>(Error(AuthError.EmailAlreadyInUse));
+                if (password == null || password.Length < 6)
+                    return Task.FromException<FirebaseUser>(Error(AuthError.WeakPassword));
+                record = AddUser(uid, new JObject { { "email", email }, { "password", Hash(password) }, { "anonymous", false } });
+            }
+            return SignedIn(uid, record);
+        }
+
+        public Task<FirebaseUser> SignInWithEmailAndPasswordAsync(string email, string password)
+        {
+            JProperty user;
+            lock (store.Sync)
+                user = FindByEmail(email);
+            if (user == null)
+                return Task.FromException<FirebaseUser>(Error(AuthError.UserNotFound));
+            if ((string)user.Value["password"] != Hash(password))
+                return Task.FromException<FirebaseUser>(Error(AuthError.WrongPassword));
+            return SignedIn(user.Name, (JObject)user.Value);
+        }
+
+        public Task<FirebaseUser> SignInAnonymouslyAsync()
+        {
+            string uid = NewUid();
+            return SignedIn(uid, AddUser(uid, new JObject { { "anonymous", true } }));
+        }
+
+        public Task SendPasswordResetEmailAsync(string email)
+        {
+            lock (store.Sync)
+                if (FindByEmail(email) == null)
+                    return Task.FromException(Error(AuthError.UserNotFound));
+            Console.WriteLine("Firebase: password reset e-mail sent to " + email);
+            return Task.CompletedTask;
+        }
+
+        public void SignOut()
+        {
+            if (CurrentUser == null)
+                return;
+            CurrentUser = null;
+            RaiseStateChanged();
+        }
+
+        internal Task Delete(FirebaseUser user)
+        {
+            lock (store.Sync)
+            {
+                if (store.Users[user.UserId] == null)
+                    return Task.FromException(Error(AuthError.UserNotFound));
+                store.Users.Remove(user.UserId);
+                store.Save();
+            }
+            if (CurrentUser != null && CurrentUser.UserId == user.UserId)
+                SignOut();
+            return Task.CompletedTask;
+        }
+    }
+}

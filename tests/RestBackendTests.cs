@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using EvFirebase;
+using Newtonsoft.Json.Linq;
+using Servers;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The REST back end against the database stand-in server, started on a free port.</summary>
+    public class RestBackendTests : EngineTest, IDisposable
+    {
+        readonly StandInServer server = StandInServer.Start(0);
+        readonly IApp app;
+        readonly IDatabase db;
+
+        public RestBackendTests()
+        {
+            app = _FirebaseImpl.REST.App.Create(new EvFirebase.AppOptions { DatabaseUrl = server.Url });
+            db = _FirebaseImpl.REST.Database.GetInst(app);
+        }
+
+        void IDisposable.Dispose()
+        {
+            Dispose();
+            server.Dispose();
+        }
+
+        static T Wait<T>(Action<Action<T>> call) where T : class
+        {
+            T result = null;
+            call(r => result = r);
+            Assert.True(EngineHost.RunUntil(() => result != null, 5000));
+            return result;
+        }
+
+        static string Read(IDatabaseQuery query)
+        {
+            return Wait<IDataSnapshot>(done => query.SingleValueChange((s, e) => { Assert.Null(e); done(s); })).JsonValue;
+        }
+
+        static void Same(string expected, string json)
+        {
+            Assert.True(JToken.DeepEquals(JToken.Parse(expected), JToken.Parse(json)), json);
+        }
+
+        static void Ok(Action<Action<DatabaseError>> call)
+        {
+            bool done = false;
+            call(e => { Assert.Null(e); done = true; });
+            Assert.True(EngineHost.RunUntil(() => done, 5000));
+        }
+
+        static void Set(IDatabaseReference reference, string json)
+        {
+            Ok(d => reference.SetJsonValue(json, (r, e) => d(e)));
+        }
+
+        [Fact]
+        public void WritesUpdatesRemovesAndReads()
+        {
+            var node = db.Reference(Unique("w"));
+            Set(node.Child("a"), "{\"n\":1,\"s\":\"x\"}");
+            Ok(d => node.UpdateJsonChildren(new Dictionary<string, string> { { "b", "true" }, { "a/n", "5" } }, (r, e) => d(e)));
+            Same("{\"a\":{\"n\":5,\"s\":\"x\"},\"b\":true}", Read(node));
+
+            Ok(node.Child("a").RemoveValue);
+            Same("{\"b\":true}", Read(node));
+
+            var error = Wait<DatabaseError>(d => node.SetJsonValue("{not json", (r, e) => d(e)));
+            Assert.Contains("400", error.Message);
+        }
+
+        [Fact]
+        public void QueriesOrderFilterAndLimit()
+        {
+            var node = db.Reference(Unique("q"));
+            Set(node, "{\"a\":{\"age\":3},\"b\":{\"age\":1},\"c\":{\"age\":2}}");
+
+            Same("{\"c\":{\"age\":2}}", Read(node.OrderByChild("age").StartAt(2).LimitToFirst(1)));
+            Same("{\"a\":{\"age\":3},\"b\":{\"age\":1}}", Read(node.OrderByKey().EndAt("b")));
+            Same("{\"b\":{\"age\":1}}", Read(node.OrderByChild("age").EqualTo(1)));
+        }
+
+        [Fact]
+        public void FollowsValueAndChildChanges()
+        {
+            string path = Unique("f");
+            var node = db.Reference(path);
+            Set(node.Child("a"), "1");
+
+            var values = new List<string>();
+            var children = new List<string>();
+            Action<IDataSnapshot> onValue = s => values.Add(s.JsonValue);
+            Action<DatabaseChildUpdateTypes, IDataSnapshot, string> onChild = (t, s, p) => children.Add(t + " " + s.Key + " " + s.JsonValue);
+            db.Reference(path).OnValueChange += onValue;
+            db.Reference(path).OnChildChange += onChild;
+            Assert.True(EngineHost.RunUntil(() => values.Count == 1 && children.Count == 1, 5000));
+            Same("{\"a\":1}", values[0]);
+            Assert.Equal("Added a 1", children[0]);
+
+            Set(node.Child("b"), "2");
+            Assert.True(EngineHost.RunUntil(() => children.Contains("Added b 2"), 5000));
+            Set(node.Child("a"), "3");
+            Assert.True(EngineHost.RunUntil(() => children.Contains("Changed a 3"), 5000));
+            Set(node.Child("b"), "null");
+            Assert.True(EngineHost.RunUntil(() => children.Contains("Removed b null"), 5000));
+            Assert.True(EngineHost.RunUntil(() => values.Count == 4, 5000));
+            Same("{\"a\":3}", values[3]);
+        }
+
+        [Fact]
+        public void RunsTransactions()
+        {
+            var counter = db.Reference(Unique("t")).Child("count");
+            Set(counter, "41");
+            Ok(d => counter.RunJsonTransaction(json => (long.Parse(json) + 1).ToString(), (r, e) => d(e)));
+            Assert.Equal("42", Read(counter));
+        }
+
+        [Fact]
+        public void ReportsConnectionAndAppliesDisconnectWritesOnGoOffline()
+        {
+            string path = Unique("d");
+            var node = db.Reference(path);
+            Set(node, "{\"here\":true}");
+            var connected = new List<bool>();
+            db.Reference(".info/connected").OnValueChange += s => connected.Add(s.GetValue<bool>());
+            node.Child("status").OnDisconnect.SetJsonValue("\"gone\"");
+            node.Child("here").OnDisconnect.RemoveValue();
+
+            db.GoOffline();
+
+            Assert.Equal(new[] { true, false }, connected);
+            var store = Firebase.Database.DatabaseStore.For(server.Url);
+            Assert.True(EngineHost.RunUntil(() => store.Get(path + "/here") == null, 5000));
+            Assert.Equal("gone", (string)store.Get(path + "/status"));
+        }
+    }
+}
