@@ -46,9 +46,7 @@ public static class Scenes
             case "ScannerExample": Go(null, "ScannerExample", typeof(EasyCodeScannerExample)); break;
             default: Debug.LogError("No scene named " + scene); break;
         }
-        // The shown panel goes last: GetPanel also searches below panels, and the Home panel holds
-        // buttons named after the panels they open.
-        if (header != null) header.panels = panels.OrderBy(p => p.activeSelf).ToArray();
+        if (header != null) header.panels = panels.ToArray();
         header = null;
         // The scene is complete: Awake and OnEnable run now, with every field in place.
         foreach (GameObject root in building) root.SetActive(true);

@@ -78,9 +78,16 @@ public abstract class BaseSceneController : MonoBehaviour
         }
     }
 
-    /// <summary>The panel (or an object below a panel) with this name, active or not; null if none.</summary>
+    /// <summary>The panel with this name, else an object below a panel, active or not; null if none.</summary>
     public GameObject GetPanel(string panelName)
     {
+        foreach (GameObject panel in panels)
+        {
+            if (panel != null && panel.name == panelName)
+            {
+                return panel;
+            }
+        }
         foreach (GameObject panel in panels)
         {
             if (panel != null)
