@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,7 +10,8 @@ namespace Tests
 {
     /// <summary>
     /// Each test starts from an empty engine with a data folder of its own; the Firebase stand-in keeps
-    /// its stores in memory for the whole run, so tests use names of their own.
+    /// its stores in memory for the whole run, so tests use names of their own. Scenes are the example
+    /// host's, built as the program builds them.
     /// </summary>
     public abstract class EngineTest : IDisposable
     {
@@ -17,9 +19,10 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("UNITY_DATA_DIR", Path.Combine(Path.GetTempPath(), "app-tests", Guid.NewGuid().ToString("N")));
             EngineHost.Reset();
+            EngineHost.SceneBuilder = Scenes.Build;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             EngineHost.Reset();
         }
@@ -27,6 +30,51 @@ namespace Tests
         protected static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        /// <summary>Loads one of the host's scenes and lets it start.</summary>
+        protected static void Load(string scene)
+        {
+            SceneManager.LoadScene(scene);
+            Settle();
+        }
+
+        /// <summary>Runs frames until no coroutine has been pending for a while (or a frame cap).</summary>
+        protected static void Settle()
+        {
+            int idle = 0;
+            EngineHost.RunUntil(() => (idle = EngineHost.PendingCoroutines == 0 ? idle + 1 : 0) >= 20, 2000);
+        }
+
+        /// <summary>The first active object of that name in the host's scene, depth first.</summary>
+        protected static GameObject Find(string name)
+        {
+            foreach (GameObject root in Scenes.Roots)
+            {
+                Transform found = root != null && root.activeInHierarchy ? Find(root.transform, name) : null;
+                if (found != null) return found.gameObject;
+            }
+            return null;
+        }
+
+        static Transform Find(Transform t, string name)
+        {
+            if (t.name == name) return t;
+            foreach (Transform child in t)
+            {
+                Transform found = child.gameObject.activeInHierarchy ? Find(child, name) : null;
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        /// <summary>Clicks the active object of that name as the UI toolkit does, then settles.</summary>
+        protected static void Click(string name)
+        {
+            GameObject go = Find(name);
+            Assert.True(go != null, "nothing active is named " + name);
+            Assert.True(EngineHost.Click(go), name + " takes no click");
+            Settle();
         }
     }
 }

@@ -21,9 +21,9 @@ namespace Tests
             db = _FirebaseImpl.REST.Database.GetInst(app);
         }
 
-        void IDisposable.Dispose()
+        public override void Dispose()
         {
-            Dispose();
+            base.Dispose();
             server.Dispose();
         }
 
