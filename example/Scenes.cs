@@ -121,9 +121,10 @@ public static class Scenes
     /// <summary>A button routed to the scene's Header.ButtonClicked, which goes by the button's name.</summary>
     static GameObject HBtn(GameObject parent, string name) { return Btn(parent, name, header.gameObject, "ButtonClicked"); }
 
-    static GameObject Toggle(GameObject parent, string name, GameObject target = null, string function = null)
+    static GameObject Toggle(GameObject parent, string name, GameObject target = null, string function = null, int group = 0)
     {
         GameObject go = Go(parent, name, typeof(BoxCollider), typeof(UIToggle));
+        go.GetComponent<UIToggle>().group = group;
         return target != null ? Msg(go, target, function) : go;
     }
 
@@ -249,10 +250,10 @@ public static class Scenes
             "soundFx", Label(setting, "SoundFxLabel", "SOUND FX"), "soundToggle", Toggle(setting, "SoundToggle", setting, "onSoundFxToggle"),
             "music", Label(setting, "MusicLabel", "MUSIC"), "musicToggle", Toggle(setting, "MusicToggle", setting, "onMusicToggle"),
             "keepAwake", Label(setting, "KeepAwakeLabel", "KEEP TABLET AWAKE"), "kaToggle", Toggle(setting, "KeepAwakeToggle", setting, "onKeepAwakeToggle"),
-            "pathTimeoutNone", Toggle(setting, "TimeoutNone", setting, "onTimerNil"), "pathTimeout20", Toggle(setting, "Timeout20", setting, "onTimer20"),
-            "pathTimeout40", Toggle(setting, "Timeout40", setting, "onTimer40"), "pathMaxScore3", Toggle(setting, "Score3", setting, "onScore3"),
-            "pathMaxScore5", Toggle(setting, "Score5", setting, "onScore5"), "pathBlankTileRandom", Toggle(setting, "BlankTileRandom", setting, "onBlankTileRandom"),
-            "pathBlankTileChoice", Toggle(setting, "BlankTileChoice", setting, "onBlankTileChoice"));
+            "pathTimeoutNone", Toggle(setting, "TimeoutNone", setting, "onTimerNil", 1), "pathTimeout20", Toggle(setting, "Timeout20", setting, "onTimer20", 1),
+            "pathTimeout40", Toggle(setting, "Timeout40", setting, "onTimer40", 1), "pathMaxScore3", Toggle(setting, "Score3", setting, "onScore3", 2),
+            "pathMaxScore5", Toggle(setting, "Score5", setting, "onScore5", 2), "pathBlankTileRandom", Toggle(setting, "BlankTileRandom", setting, "onBlankTileRandom", 3),
+            "pathBlankTileChoice", Toggle(setting, "BlankTileChoice", setting, "onBlankTileChoice", 3));
         Btn(setting, "TuneUpButton", header.gameObject, "TuneUpClicked");
 
         // Registration: every step is a panel, chained by nextStep (built from the last one back).

@@ -1,6 +1,7 @@
 // Stand-in for the NGUI UI toolkit (global-namespace UI* classes): widgets keep their state (text,
 // colour, sprite, texture, value, alpha); a click is the OnClick message that EngineHost.Click delivers:
 // it flips a UIToggle and makes a UIButtonMessage send its functionName to its target.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class UIWidget : MonoBehaviour
@@ -64,13 +65,30 @@ public class UIInput : MonoBehaviour
     public string value { get { return mValue; } set { mValue = value ?? ""; } }
 }
 
+// Toggles sharing a group number other than 0 are radio buttons: one on turns the others off, and a
+// click leaves the one that is on as it is.
 public class UIToggle : MonoBehaviour
 {
+    static readonly List<UIToggle> all = new List<UIToggle>();
+
     [SerializeField] bool mValue;
+    public int group;
 
-    public bool value { get { return mValue; } set { mValue = value; } }
+    public bool value
+    {
+        get { return mValue; }
+        set
+        {
+            mValue = value;
+            if (value && group != 0)
+                foreach (UIToggle other in all)
+                    if (other != this && other.group == group) other.mValue = false;
+        }
+    }
 
-    void OnClick() { if (enabled) value = !value; }
+    void Awake() { all.Add(this); }
+    void OnDestroy() { all.Remove(this); }
+    void OnClick() { if (enabled && !(group != 0 && value)) value = !value; }
 }
 
 // Tints the UIWidget on its own object after the state.

@@ -64,7 +64,18 @@ namespace Firebase.Auth
         static readonly Dictionary<FirebaseApp, FirebaseAuth> instances = new Dictionary<FirebaseApp, FirebaseAuth>();
         readonly DatabaseStore store;
 
-        FirebaseAuth(FirebaseApp app) { App = app; store = app.Store; }
+        FirebaseAuth(FirebaseApp app)
+        {
+            App = app;
+            store = app.Store;
+            // The signed-in user is kept with the users, so a restart finds them still signed in.
+            lock (store.Sync)
+            {
+                JProperty kept = store.Users.Properties().FirstOrDefault(p => (bool?)p.Value["signedIn"] == true);
+                if (kept != null)
+                    CurrentUser = new FirebaseUser(this, kept.Name, (JObject)kept.Value);
+            }
+        }
 
         public FirebaseApp App { get; private set; }
         public FirebaseUser CurrentUser { get; private set; }
@@ -116,6 +127,7 @@ namespace Firebase.Auth
         Task<FirebaseUser> SignedIn(string uid, JObject record)
         {
             CurrentUser = new FirebaseUser(this, uid, record);
+            KeepSignedIn(uid);
             RaiseStateChanged();
             return Task.FromResult(CurrentUser);
         }
@@ -190,7 +202,20 @@ namespace Firebase.Auth
             if (CurrentUser == null)
                 return;
             CurrentUser = null;
+            KeepSignedIn(null);
             RaiseStateChanged();
+        }
+
+        void KeepSignedIn(string uid)
+        {
+            lock (store.Sync)
+            {
+                foreach (JProperty user in store.Users.Properties())
+                    ((JObject)user.Value).Remove("signedIn");
+                if (uid != null)
+                    store.Users[uid]["signedIn"] = true;
+                store.Save();
+            }
         }
 
         internal Task Delete(FirebaseUser user)
