@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using Jalvavel.Ozobase;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -15,6 +17,9 @@ namespace Tests
     /// </summary>
     public abstract class EngineTest : IDisposable
     {
+        // Frames sleep on a pool thread while the Firebase callbacks wait for one: keep enough pool threads.
+        static EngineTest() { ThreadPool.SetMinThreads(8, 8); }
+
         protected EngineTest()
         {
             Environment.SetEnvironmentVariable("UNITY_DATA_DIR", Path.Combine(Path.GetTempPath(), "app-tests", Guid.NewGuid().ToString("N")));
@@ -24,12 +29,29 @@ namespace Tests
 
         public virtual void Dispose()
         {
+            // The Firebase stand-in is never reset: a user left signed in would stay so for the next test.
+            OzobaseManager manager = OzobaseManager.Inst;
+            if (manager != null && manager.Account.UserIsSignedIn)
+            {
+                manager.Account.SignOut();
+                EngineHost.RunUntil(() => !manager.Account.UserIsSignedIn);
+            }
             EngineHost.Reset();
         }
 
         protected static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        /// <summary>Runs call and frames until it reports, and returns what it reported.</summary>
+        protected static T Await<T>(Action<Action<T>> call)
+        {
+            bool done = false;
+            T result = default(T);
+            call(r => { result = r; done = true; });
+            Assert.True(EngineHost.RunUntil(() => done, 3000), "no result");
+            return result;
         }
 
         /// <summary>Loads one of the host's scenes and lets it start.</summary>

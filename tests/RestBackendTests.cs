@@ -27,17 +27,9 @@ namespace Tests
             server.Dispose();
         }
 
-        static T Wait<T>(Action<Action<T>> call) where T : class
-        {
-            T result = null;
-            call(r => result = r);
-            Assert.True(EngineHost.RunUntil(() => result != null, 5000));
-            return result;
-        }
-
         static string Read(IDatabaseQuery query)
         {
-            return Wait<IDataSnapshot>(done => query.SingleValueChange((s, e) => { Assert.Null(e); done(s); })).JsonValue;
+            return Await<IDataSnapshot>(done => query.SingleValueChange((s, e) => { Assert.Null(e); done(s); })).JsonValue;
         }
 
         static void Same(string expected, string json)
@@ -68,7 +60,7 @@ namespace Tests
             Ok(node.Child("a").RemoveValue);
             Same("{\"b\":true}", Read(node));
 
-            var error = Wait<DatabaseError>(d => node.SetJsonValue("{not json", (r, e) => d(e)));
+            var error = Await<DatabaseError>(d => node.SetJsonValue("{not json", (r, e) => d(e)));
             Assert.Contains("400", error.Message);
         }
 

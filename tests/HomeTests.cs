@@ -1,0 +1,117 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Job 10: the home carousels and their arrows, the code cells, the scale and trigger helpers.</summary>
+    public class HomeTests : EngineTest
+    {
+        /// <summary>The carousel's choice that sits in the middle.</summary>
+        static string Centred(string carousel)
+        {
+            foreach (Transform choice in Find(carousel).transform)
+                if (Mathf.Abs(choice.localPosition.x) < 0.5f) return choice.name;
+            return null;
+        }
+
+        static float X(string name) { return Find(name).transform.localPosition.x; }
+
+        static void Drag(float from, float to)
+        {
+            EngineHost.SetMouse(new Vector3(from, 300, 0), true);
+            EngineHost.RunFrame();
+            EngineHost.SetMouse(new Vector3(to, 300, 0), true);
+            EngineHost.RunFrame();
+            EngineHost.SetMouse(new Vector3(to, 300, 0), false);
+            EngineHost.RunFrame();
+        }
+
+        [Fact]
+        public void ArrowsTurnTheCarouselThatIsShown()
+        {
+            Load("Home");
+            Assert.Equal("StartButton", Centred("HomeSlide"));
+            Assert.Equal(400, X("MainMenu"));
+            Assert.Equal(-400, X("RegisterTwitter"));
+            Click("MoveRight");
+            Assert.Equal("MainMenu", Centred("HomeSlide"));
+            Click("MoveLeft");
+            Click("MoveLeft");
+            Assert.Equal("RegisterTwitter", Centred("HomeSlide"));
+
+            Click("About");
+            Assert.Equal("About1", Centred("AboutSlide"));
+            Click("MoveRight");
+            Assert.Equal("About2", Centred("AboutSlide"));
+            Click("Back");
+            Assert.Equal("RegisterTwitter", Centred("HomeSlide"));
+        }
+
+        [Fact]
+        public void DragsTurnPastTheThresholdButNotOnAnArrowsTouch()
+        {
+            Load("Home");
+            EngineHost.SetMouse(new Vector3(500, 300, 0), true);
+            EngineHost.RunFrame();
+            EngineHost.SetMouse(new Vector3(470, 300, 0), true);
+            EngineHost.RunFrame();
+            Assert.Equal(-30, X("StartButton"));
+            EngineHost.SetMouse(new Vector3(470, 300, 0), false);
+            EngineHost.RunFrame();
+            Assert.Equal("StartButton", Centred("HomeSlide"));
+
+            Drag(500, 400);
+            Assert.Equal("MainMenu", Centred("HomeSlide"));
+            Drag(400, 500);
+            Assert.Equal("StartButton", Centred("HomeSlide"));
+
+            // The arrow's own touch moves the carousel one step, not a second one as a drag.
+            EngineHost.SetMouse(new Vector3(500, 300, 0), true);
+            EngineHost.RunFrame();
+            EngineHost.SetMouse(new Vector3(300, 300, 0), true);
+            Assert.True(EngineHost.Click(Find("MoveRight")));
+            EngineHost.RunFrame();
+            EngineHost.SetMouse(new Vector3(300, 300, 0), false);
+            EngineHost.RunFrame();
+            Assert.Equal("MainMenu", Centred("HomeSlide"));
+        }
+
+        [Fact]
+        public void CodeCellsPackLeftToRightAndHiddenOnesWait()
+        {
+            Load("Home");
+            Click("MainMenu");
+            Click("Start");
+            Click("FreeStyleGame");
+            Assert.Equal(new[] { 50f, 150f, 250f }, new[] { "Code1", "Code2", "Code3" }.Select(X));
+
+            GameObject code2 = Find("Code2");
+            code2.SetActive(false);
+            EngineHost.RunFrame();
+            Assert.Equal(150, X("Code3"));
+            Assert.Equal(50, code2.transform.localPosition.x);
+            code2.SetActive(true);
+            EngineHost.RunFrame();
+            Assert.Equal(new[] { 50f, 150f, 250f }, new[] { "Code1", "Code2", "Code3" }.Select(X));
+        }
+
+        [Fact]
+        public void TriggersPopulateTheirPanelAndBlockersFadeOut()
+        {
+            // The selection panel's trigger has the header choose two players at start.
+            Load("LuckMenu");
+            Assert.Equal("countOn", Find("2_Button").GetComponent<UIButton>().normalSprite);
+            Assert.Equal("countOff", Find("3_Button").GetComponent<UIButton>().normalSprite);
+            Assert.Equal(UIButtonColor.State.Normal, Find("GoButton").GetComponent<UIButton>().state);
+
+            // On the stand-in's 4:3 screen the play panel keeps its scale.
+            Load("LuckGame");
+            Assert.Equal(Vector3.one, Find("PanelGamePlayHandler").transform.localScale);
+            Click("Player");
+            Assert.NotNull(Find("OutcomePanel"));
+            Click("OutcomePanel");
+            Assert.Null(Find("OutcomePanel"));
+        }
+    }
+}
