@@ -47,6 +47,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ArrowsHideAtEachEndOfTheCarousel()
+        {
+            Load("LuckMenu");
+            Click("RightArrow");
+            Assert.Null(Find("RightArrow"));
+            Assert.NotNull(Find("LeftArrow"));
+
+            Click("LeftArrow");
+            Click("LeftArrow");
+            Assert.NotNull(Find("RightArrow"));
+            Click("LeftArrow");
+            Assert.Equal("DoublePlay", Find("GameName").GetComponent<UILabel>().text);
+            Assert.Null(Find("LeftArrow"));
+            Assert.NotNull(Find("RightArrow"));
+        }
+
+        [Fact]
         public void OddPlayerCountDisablesGoAndHidesTheDoublePlayCell()
         {
             Load("LuckMenu");

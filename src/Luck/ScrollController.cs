@@ -187,6 +187,10 @@ namespace Luck
             break;
         }
       }
+
+      currCellIndex = GetClosestCellIndex();
+      ResolveArrows();
+      prevCellIndex = currCellIndex;
 		}
 
         /// <summary>
