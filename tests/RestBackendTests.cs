@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FollowsValueAndChildChanges()
+        public void FollowsValueAndChildChangesOncePerHandlerOnOneReference()
         {
             string path = Unique("f");
             var node = db.Reference(path);
@@ -86,20 +86,38 @@ namespace Tests
             var children = new List<string>();
             Action<IDataSnapshot> onValue = s => values.Add(s.JsonValue);
             Action<DatabaseChildUpdateTypes, IDataSnapshot, string> onChild = (t, s, p) => children.Add(t + " " + s.Key + " " + s.JsonValue);
-            db.Reference(path).OnValueChange += onValue;
-            db.Reference(path).OnChildChange += onChild;
-            Assert.True(EngineHost.RunUntil(() => values.Count == 1 && children.Count == 1, 5000));
+            var pets = db.Reference(path);
+            pets.OnValueChange += onValue;
+            pets.OnChildChange += onChild;
+            Assert.True(EngineHost.RunUntil(() => values.Count >= 1 && children.Count >= 1, 5000));
             Same("{\"a\":1}", values[0]);
-            Assert.Equal("Added a 1", children[0]);
+            Assert.Equal(new[] { "Added a 1" }, children);
 
             Set(node.Child("b"), "2");
-            Assert.True(EngineHost.RunUntil(() => children.Contains("Added b 2"), 5000));
             Set(node.Child("a"), "3");
-            Assert.True(EngineHost.RunUntil(() => children.Contains("Changed a 3"), 5000));
+            Assert.True(EngineHost.RunUntil(() => values.Count >= 3 && children.Contains("Changed a 3"), 5000));
+            Assert.Single(children, "Added b 2");
+            Assert.Single(children, "Changed a 3");
+            Assert.Equal(3, values.Count);
+            Same("{\"a\":3,\"b\":2}", values[2]);
+
+            // A handler added once the stream is live still gets the current value.
+            string late = null;
+            Action<IDataSnapshot> onLate = s => late = s.JsonValue;
+            pets.OnValueChange += onLate;
+            Assert.True(EngineHost.RunUntil(() => late != null, 5000));
+            Same("{\"a\":3,\"b\":2}", late);
+
             Set(node.Child("b"), "null");
             Assert.True(EngineHost.RunUntil(() => children.Contains("Removed b null"), 5000));
-            Assert.True(EngineHost.RunUntil(() => values.Count == 4, 5000));
-            Same("{\"a\":3}", values[3]);
+
+            pets.OnValueChange -= onValue;
+            pets.OnValueChange -= onLate;
+            pets.OnChildChange -= onChild;
+            int seen = values.Count + children.Count;
+            Set(node.Child("c"), "4");
+            EngineHost.RunUntil(() => values.Count + children.Count > seen, 500);
+            Assert.Equal(seen, values.Count + children.Count);
         }
 
         [Fact]

@@ -382,8 +382,6 @@ namespace _FirebaseImpl.REST
         private bool SetupEventSourceHandledInitialValue()
         {
             bool connectedBeforeAppStartup = false;
-            // connectedToEventSource is never set true here, so each call subscribes again and
-            // raises the proxy ref count.
             if (this.connectedToEventSource == false)
             {
                 EventSourceProxy eventSource;
@@ -420,6 +418,13 @@ namespace _FirebaseImpl.REST
                 // messages; removal takes both back.
                 eventSource.EventSourceErrorEvents += OnEventSourceError;
                 eventSource.EventSourceMessageEvents += OnEventSourceMessage;
+                connectedToEventSource = true;
+            }
+            else
+            {
+                // Already subscribed: a handler added after the stream connected fetches the
+                // starting value itself.
+                connectedBeforeAppStartup = eventSources[QueryId].IsConnected;
             }
             return connectedBeforeAppStartup == false;
         }
