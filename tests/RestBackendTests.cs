@@ -17,7 +17,7 @@ namespace Tests
 
         public RestBackendTests()
         {
-            app = _FirebaseImpl.REST.App.Create(new EvFirebase.AppOptions { DatabaseUrl = server.Url });
+            app = _FirebaseImpl.REST.App.Create(new EvFirebase.AppOptions { DatabaseUrl = server.Url, ApiKey = "stand-in" });
             db = _FirebaseImpl.REST.Database.GetInst(app);
         }
 
@@ -118,6 +118,29 @@ namespace Tests
             Set(node.Child("c"), "4");
             EngineHost.RunUntil(() => values.Count + children.Count > seen, 500);
             Assert.Equal(seen, values.Count + children.Count);
+        }
+
+        [Fact]
+        public void SignsUpAndSignsInAgainstTheStandInSignInService()
+        {
+            _FirebaseImpl.REST.WebHack.BaseFirebaseAuthUrl = server.Url + "/identitytoolkit/v3/relyingparty";
+            IAuth auth = _FirebaseImpl.REST.Auth.GetInst(app);
+            Func<string, string> signUp = email => Await<AuthResult>(d => auth.CreateUserWithEmailAndPassword(email, "secret1",
+                (r, e) => { Assert.Null(e); d(r); })).User.UserInfo.Uid;
+            string first = Unique("r") + "@mail.example", uid = signUp(first);
+            Assert.Equal(first, auth.CurrentUser.UserInfo.Email);
+            Assert.NotEqual(uid, signUp(Unique("r") + "@mail.example"));
+
+            auth.SignOut();
+            var error = Await<AuthError>(d => auth.SignInWithEmailAndPassword(first, "wrong1", (r, e) => d(e)));
+            Assert.Equal(AuthError.Codes.INVALID_PASSWORD, error.Code);
+            Assert.Null(auth.CurrentUser);
+            Await<AuthResult>(d => auth.SignInWithEmailAndPassword(first, "secret1", (r, e) => { Assert.Null(e); d(r); }));
+            Assert.Equal(uid, auth.CurrentUser.UserInfo.Uid);
+
+            Assert.Null(Await<AuthError>(d => auth.SendPasswordResetEmail(first, d)));
+            Assert.Equal(AuthError.Codes.EMAIL_NOT_FOUND, Await<AuthError>(d => auth.SendPasswordResetEmail("nobody@mail.example", d)).Code);
+            auth.SignOut();
         }
 
         [Fact]

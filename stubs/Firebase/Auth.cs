@@ -4,8 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Firebase.Database;
 using Newtonsoft.Json.Linq;
@@ -107,21 +105,10 @@ namespace Firebase.Auth
             }
         }
 
-        static string Hash(string password)
-        {
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? "")));
-        }
-
         internal JObject Record(string uid)
         {
             lock (store.Sync)
                 return store.Users[uid] as JObject;
-        }
-
-        JProperty FindByEmail(string email)
-        {
-            return store.Users.Properties().FirstOrDefault(p => string.Equals((string)p.Value["email"], email, StringComparison.OrdinalIgnoreCase));
         }
 
         Task<FirebaseUser> SignedIn(string uid, JObject record)
@@ -139,33 +126,17 @@ namespace Firebase.Auth
                 handler(this, EventArgs.Empty);
         }
 
-        JObject AddUser(string uid, JObject record)
-        {
-            lock (store.Sync)
-            {
-                store.Users[uid] = record;
-                store.Save();
-            }
-            return record;
-        }
-
-        static string NewUid()
-        {
-            const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
-            return new string(Enumerable.Range(0, 28).Select(_ => chars[RandomNumberGenerator.GetInt32(chars.Length)]).ToArray());
-        }
-
         public Task<FirebaseUser> CreateUserWithEmailAndPasswordAsync(string email, string password)
         {
-            string uid = NewUid();
+            string uid = DatabaseStore.NewUid();
             JObject record;
             lock (store.Sync)
             {
-                if (FindByEmail(email) != null)
+                if (store.UserByEmail(email) != null)
                     return Task.FromException<FirebaseUser>(Error(AuthError.EmailAlreadyInUse));
                 if (password == null || password.Length < 6)
                     return Task.FromException<FirebaseUser>(Error(AuthError.WeakPassword));
-                record = AddUser(uid, new JObject { { "email", email }, { "password", Hash(password) }, { "anonymous", false } });
+                record = store.AddUser(uid, new JObject { { "email", email }, { "password", DatabaseStore.HashPassword(password) }, { "anonymous", false } });
             }
             return SignedIn(uid, record);
         }
@@ -174,24 +145,24 @@ namespace Firebase.Auth
         {
             JProperty user;
             lock (store.Sync)
-                user = FindByEmail(email);
+                user = store.UserByEmail(email);
             if (user == null)
                 return Task.FromException<FirebaseUser>(Error(AuthError.UserNotFound));
-            if ((string)user.Value["password"] != Hash(password))
+            if ((string)user.Value["password"] != DatabaseStore.HashPassword(password))
                 return Task.FromException<FirebaseUser>(Error(AuthError.WrongPassword));
             return SignedIn(user.Name, (JObject)user.Value);
         }
 
         public Task<FirebaseUser> SignInAnonymouslyAsync()
         {
-            string uid = NewUid();
-            return SignedIn(uid, AddUser(uid, new JObject { { "anonymous", true } }));
+            string uid = DatabaseStore.NewUid();
+            return SignedIn(uid, store.AddUser(uid, new JObject { { "anonymous", true } }));
         }
 
         public Task SendPasswordResetEmailAsync(string email)
         {
             lock (store.Sync)
-                if (FindByEmail(email) == null)
+                if (store.UserByEmail(email) == null)
                     return Task.FromException(Error(AuthError.UserNotFound));
             Console.WriteLine("Firebase: password reset e-mail sent to " + email);
             return Task.CompletedTask;

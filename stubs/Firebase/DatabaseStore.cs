@@ -3,11 +3,13 @@
 // notification and persistence. Usable on its own (this file needs only Newtonsoft.Json).
 //   DatabaseStore.For(url)  the store of a URL (trailing slash ignored); loaded on first use from
 //                           $FIREBASE_STUB_DIR/<host>.json, else from Firebase/seed.json beside the program
-//   Get / Query / Set / Update / Transaction, event Changed(path), Users (auth records, saved with the tree), Save
+//   Get / Query / Set / Update / Transaction, event Changed(path), Users (auth records, saved with the tree),
+//   UserByEmail / AddUser / HashPassword / NewUid (for the sign-in stand-ins), Save
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -85,6 +87,37 @@ namespace Firebase.Database
                 foreach (var p in ((JObject)Parse(File.ReadAllText(seedFile))).Properties())
                     if (p.Name.TrimEnd('/') == Url)
                         root = Normalize(p.Value, 0);
+        }
+
+        /// <summary>The user with this e-mail (any case), null when there is none.</summary>
+        public JProperty UserByEmail(string email)
+        {
+            lock (Sync)
+                return Users.Properties().FirstOrDefault(p => string.Equals((string)p.Value["email"], email, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Adds (or replaces) a user record and saves.</summary>
+        public JObject AddUser(string uid, JObject record)
+        {
+            lock (Sync)
+            {
+                Users[uid] = record;
+                Save();
+            }
+            return record;
+        }
+
+        /// <summary>How a password is kept in a user record.</summary>
+        public static string HashPassword(string password)
+        {
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? "")));
+        }
+
+        public static string NewUid()
+        {
+            const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+            return new string(Enumerable.Range(0, 28).Select(_ => chars[RandomNumberGenerator.GetInt32(chars.Length)]).ToArray());
         }
 
         /// <summary>Writes the tree and the users to the store's file (nothing when FIREBASE_STUB_DIR is unset).</summary>

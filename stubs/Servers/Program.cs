@@ -1,4 +1,5 @@
-// Stand-in servers program (the Realtime Database REST API and the CleanSpeak filter, see StandInServer.cs):
+// Stand-in servers program (the Realtime Database REST API, the identity toolkit's sign-in and the CleanSpeak
+// filter, see StandInServer.cs):
 //   dotnet run --project stubs/Servers -- <port> [wordlist]
 using System;
 using System.Threading;
@@ -17,7 +18,8 @@ namespace Servers
             }
             using (var server = StandInServer.Start(port, args.Length > 1 ? args[1] : null))
             {
-                Console.WriteLine("Stand-in servers at " + server.Url + " (database " + server.Url + ", cleanspeak.url " + server.Url + ")");
+                Console.WriteLine("Stand-in servers at " + server.Url + " (database " + server.Url + ", sign-in " + server.Url
+                    + "/identitytoolkit/v3/relyingparty, cleanspeak.url " + server.Url + ")");
                 Thread.Sleep(Timeout.Infinite);
             }
             return 0;

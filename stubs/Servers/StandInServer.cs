@@ -3,6 +3,9 @@
 //    server's own base URL: GET / PUT / PATCH / DELETE on <path>.json, the query parameters orderBy,
 //    startAt, endAt, equalTo, limitToFirst, limitToLast (JSON values; "auth" accepted, not checked),
 //    "Accept: text/event-stream" streams, errors as {"error": "..."} with a 4xx status;
+//  - the identity toolkit's sign-in: POST /identitytoolkit/v3/relyingparty/ signupNewUser, verifyPassword,
+//    getAccountInfo (an idToken this server issued) and getOobConfirmationCode (only printed), with users kept
+//    as the Firebase SDK stand-in keeps them, errors as {"error": {"code": 400, "message": "EMAIL_EXISTS"}};
 //  - the CleanSpeak filter: POST /content/item/filter with {"content": text} answers {"replacement": text},
 //    each word of the word-list file (one a line) replaced by asterisks (whole words, any case).
 // StandInServer.Start(port, wordListPath) (port 0: a free one) runs it until Dispose.
@@ -27,6 +30,9 @@ namespace Servers
         readonly List<Subscriber> streams = new List<Subscriber>();
         readonly Regex words;
         readonly DatabaseStore store;
+        // idToken -> uid of each sign-in this server answered.
+        readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+        const string SignInPath = "/identitytoolkit/v3/relyingparty/";
 
         /// <summary>The base URL, e.g. http://127.0.0.1:5000 (also the database URL and cleanspeak.url).</summary>
         public string Url { get; private set; }
@@ -95,6 +101,11 @@ namespace Servers
                     Reply(res, 200, new JObject { { "replacement", replaced } }.ToString(Formatting.None));
                     return;
                 }
+                if (req.HttpMethod == "POST" && path.StartsWith(SignInPath))
+                {
+                    SignIn(res, path.Substring(SignInPath.Length), (JObject)DatabaseStore.Parse(body));
+                    return;
+                }
                 if (!path.EndsWith(".json"))
                     throw new Failure(404, "Not found: " + path);
                 path = path.Substring(0, path.Length - 5);
@@ -134,6 +145,77 @@ namespace Servers
                 try { Reply(res, 400, new JObject { { "error", e.Message } }.ToString(Formatting.None)); }
                 catch (Exception) { }
             }
+        }
+
+        /// <summary>One identity-toolkit call: the answer WebHack's structs read, or {"error": {code, message}}.</summary>
+        void SignIn(HttpListenerResponse res, string endpoint, JObject body)
+        {
+            string email = (string)body["email"], error = null;
+            JProperty user;
+            lock (store.Sync)
+            {
+                user = store.UserByEmail(email);
+                switch (endpoint)
+                {
+                    case "signupNewUser":
+                        if (user != null)
+                            error = "EMAIL_EXISTS";
+                        else
+                        {
+                            string uid = DatabaseStore.NewUid();
+                            user = new JProperty(uid, store.AddUser(uid, new JObject { { "email", email },
+                                { "password", DatabaseStore.HashPassword((string)body["password"]) }, { "anonymous", false } }));
+                        }
+                        break;
+                    case "verifyPassword":
+                        if (user == null)
+                            error = "EMAIL_NOT_FOUND";
+                        else if ((string)user.Value["password"] != DatabaseStore.HashPassword((string)body["password"]))
+                            error = "INVALID_PASSWORD";
+                        break;
+                    case "getAccountInfo":
+                        string owner;
+                        lock (tokens)
+                            tokens.TryGetValue((string)body["idToken"] ?? "", out owner);
+                        user = owner == null ? null : store.Users.Property(owner);
+                        if (user == null)
+                            error = "INVALID_ID_TOKEN";
+                        break;
+                    case "getOobConfirmationCode":
+                        if (user == null)
+                            error = "EMAIL_NOT_FOUND";
+                        break;
+                    default:
+                        throw new Failure(404, "Not found: " + endpoint);
+                }
+            }
+            if (error != null)
+            {
+                Reply(res, 400, new JObject { { "error", new JObject { { "code", 400 }, { "message", error } } } }.ToString(Formatting.None));
+                return;
+            }
+            email = (string)user.Value["email"];
+            JObject answer;
+            if (endpoint == "getAccountInfo")
+            {
+                var provider = new JObject { { "providerId", "password" }, { "federatedId", email }, { "email", email }, { "rawId", email } };
+                answer = new JObject { { "users", new JArray(new JObject { { "localId", user.Name }, { "email", email },
+                    { "emailVerified", false }, { "displayName", null }, { "providerUserInfo", new JArray(provider) } }) } };
+            }
+            else if (endpoint == "getOobConfirmationCode")
+            {
+                Console.WriteLine("Sign-in: password reset e-mail sent to " + email);
+                answer = new JObject { { "email", email } };
+            }
+            else
+            {
+                string token = Guid.NewGuid().ToString("N");
+                lock (tokens)
+                    tokens[token] = user.Name;
+                answer = new JObject { { "localId", user.Name }, { "email", email }, { "idToken", token },
+                    { "refreshToken", Guid.NewGuid().ToString("N") }, { "expiresIn", 3600 }, { "registered", endpoint == "verifyPassword" } };
+            }
+            Reply(res, 200, answer.ToString(Formatting.None));
         }
 
         class Failure : Exception

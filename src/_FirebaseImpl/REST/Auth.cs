@@ -102,7 +102,7 @@ namespace _FirebaseImpl.REST
 
             var bodyString = Json.Serialize(body);
 
-            Http.Request(Http.Methods.POST, "https://www.googleapis.com/identitytoolkit/v3/relyingparty/getOobConfirmationCode", bodyString, headers, result =>
+            Http.Request(Http.Methods.POST, WebHack.BaseFirebaseAuthUrl + WebHack.ResetPasswordEndpoint, bodyString, headers, result =>
             {
                 if(result.Success)
                     onComplete(null);

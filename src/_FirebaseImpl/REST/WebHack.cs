@@ -5,7 +5,8 @@ namespace _FirebaseImpl.REST
 {
     public static class WebHack
     {
-        public const string BaseFirebaseAuthUrl = "https://www.googleapis.com/identitytoolkit/v3/relyingparty";
+        /// <summary>Where the sign-in calls go; a caller may point it at another server.</summary>
+        public static string BaseFirebaseAuthUrl = "https://www.googleapis.com/identitytoolkit/v3/relyingparty";
         public const string SignUpNewUserEndpoint = "/signupNewUser";
         public const string VerifyPasswordEndpoint = "/verifyPassword";
         public const string ResetPasswordEndpoint = "/getOobConfirmationCode";
