@@ -337,6 +337,9 @@ public static class Scenes
         GameObject modes = Panel(ui, "ModeMenu");
         foreach (string m in new[] { "FreeStyleGame", "challenge_1", "playgrounds_1", "StartPathButton" }) HBtn(modes, m);
         GameObject free = Panel(ui, "FreeStyle");
+        GameObject freeHelp = Go(free, "Help", typeof(Help));
+        Set(freeHelp.GetComponent<Help>(), "helpTitle", "Free Style", "helpText", "Draw any path and let your robot follow it.", "helpPlayerPrefsKey", "FreeStyleHelp");
+        Msg(modes.transform.FindChild("FreeStyleGame").gameObject, freeHelp, "HelpDialogIfOn");
         GameObject codes = Go(free, "CodeScroll", typeof(UIScrollView));
         Set(Add<DynamicCodeHandler>(free), "cells", Enumerable.Range(1, 3).Select(i => Go(codes, "Code" + i, typeof(UISprite), typeof(UIDragScrollView))).ToList(),
             "cellWidth", 100, "scroll", codes);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Draw;
 using UnityEngine;
 using Xunit;
 
@@ -74,28 +73,32 @@ namespace Tests
         }
 
         [Fact]
-        public void HelpPopupCanBeToldNotToShowAgain()
+        public void PanelHelpShowsOnEachEntryUntilToldNotToShowAgain()
         {
             Load("Home");
-            Help help = Find("Help").GetComponent<Help>();
-            Click("HelpButton");
-            Assert.Equal("Help", Find("Title").GetComponent<UILabel>().text);
+            Click("MainMenu");
+            Click("Start");
+            Click("FreeStyleGame");
+            Assert.Equal("Free Style", Find("Title").GetComponent<UILabel>().text);
             Assert.False(Find("DontShowAgain").GetComponent<UIToggle>().value);
             Click("Close");
-            Assert.Null(Find("Popup"));
-            Assert.False(PlayerPrefs.HasKey("HomeHelp"));
+            Assert.False(PlayerPrefs.HasKey("FreeStyleHelp"));
 
-            help.HelpDialogIfOn(null);
+            Click("Back");
+            Click("FreeStyleGame");
             Assert.NotNull(Find("Popup"));
             Click("DontShowAgain");
             Click("Close");
-            Assert.Equal(0, PlayerPrefs.GetInt("HomeHelp"));
+            Assert.Equal(0, PlayerPrefs.GetInt("FreeStyleHelp"));
 
-            help.HelpDialogIfOn(null);
+            Click("Back");
+            Click("FreeStyleGame");
             Assert.Null(Find("Popup"));
             // Asked for by its button, help shows all the same.
+            PlayerPrefs.SetInt("HomeHelp", 0);
+            Load("Home");
             Click("HelpButton");
-            Assert.NotNull(Find("Popup"));
+            Assert.Equal("Help", Find("Title").GetComponent<UILabel>().text);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -105,9 +106,11 @@ namespace Tests
             Assert.Equal("countOff", Find("3_Button").GetComponent<UIButton>().normalSprite);
             Assert.Equal(UIButtonColor.State.Normal, Find("GoButton").GetComponent<UIButton>().state);
 
-            // On the stand-in's 4:3 screen the play panel keeps its scale.
-            Load("LuckGame");
-            Assert.Equal(Vector3.one, Find("PanelGamePlayHandler").transform.localScale);
+            // On a 16:9 screen the play panel widens by the aspect ratio against 4:3.
+            Environment.SetEnvironmentVariable("SCREEN_SIZE", "1920x1080");
+            try { Load("LuckGame"); }
+            finally { Environment.SetEnvironmentVariable("SCREEN_SIZE", null); }
+            Assert.Equal(new Vector3(1920f / 1440f, 1, 1), Find("PanelGamePlayHandler").transform.localScale);
             Click("Player");
             Assert.NotNull(Find("OutcomePanel"));
             Click("OutcomePanel");

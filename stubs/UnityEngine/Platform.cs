@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): the device and its services: Debug (stderr), Application,
-// SystemInfo, Screen, Time, Input, GUI, Handheld, PlayerPrefs. Fixed numbers stand for the device; input
-// comes from EngineHost; settings persist in the folder named by the UNITY_DATA_DIR environment variable.
+// SystemInfo, Screen, Time, Input, GUI, Handheld, PlayerPrefs. Fixed numbers stand for the device (the screen
+// size comes from the SCREEN_SIZE environment variable); input comes from EngineHost; settings persist in the
+// folder named by the UNITY_DATA_DIR environment variable.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -56,8 +57,16 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get { return 1024; } }
-        public static int height { get { return 768; } }
+        public static int width { get { return Size()[0]; } }
+        public static int height { get { return Size()[1]; } }
+
+        // The SCREEN_SIZE setting, WIDTHxHEIGHT (e.g. 1920x1080); 1024x768 when unset or unreadable.
+        static int[] Size()
+        {
+            string[] parts = (Environment.GetEnvironmentVariable("SCREEN_SIZE") ?? "").Split('x');
+            int w, h;
+            return parts.Length == 2 && int.TryParse(parts[0], out w) && int.TryParse(parts[1], out h) ? new[] { w, h } : new[] { 1024, 768 };
+        }
         public static float dpi { get { return 132; } }
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
     }
