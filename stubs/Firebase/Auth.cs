@@ -128,17 +128,16 @@ namespace Firebase.Auth
 
         public Task<FirebaseUser> CreateUserWithEmailAndPasswordAsync(string email, string password)
         {
-            string uid = DatabaseStore.NewUid();
-            JObject record;
+            JProperty added;
             lock (store.Sync)
             {
                 if (store.UserByEmail(email) != null)
                     return Task.FromException<FirebaseUser>(Error(AuthError.EmailAlreadyInUse));
                 if (password == null || password.Length < 6)
                     return Task.FromException<FirebaseUser>(Error(AuthError.WeakPassword));
-                record = store.AddUser(uid, new JObject { { "email", email }, { "password", DatabaseStore.HashPassword(password) }, { "anonymous", false } });
+                added = store.AddPasswordUser(email, password);
             }
-            return SignedIn(uid, record);
+            return SignedIn(added.Name, (JObject)added.Value);
         }
 
         public Task<FirebaseUser> SignInWithEmailAndPasswordAsync(string email, string password)
@@ -148,7 +147,7 @@ namespace Firebase.Auth
                 user = store.UserByEmail(email);
             if (user == null)
                 return Task.FromException<FirebaseUser>(Error(AuthError.UserNotFound));
-            if ((string)user.Value["password"] != DatabaseStore.HashPassword(password))
+            if (!DatabaseStore.PasswordMatches(user, password))
                 return Task.FromException<FirebaseUser>(Error(AuthError.WrongPassword));
             return SignedIn(user.Name, (JObject)user.Value);
         }

@@ -4,7 +4,7 @@
 //   DatabaseStore.For(url)  the store of a URL (trailing slash ignored); loaded on first use from
 //                           $FIREBASE_STUB_DIR/<host>.json, else from Firebase/seed.json beside the program
 //   Get / Query / Set / Update / Transaction, event Changed(path), Users (auth records, saved with the tree),
-//   UserByEmail / AddUser / HashPassword / NewUid (for the sign-in stand-ins), Save
+//   UserByEmail / AddUser / AddPasswordUser / PasswordMatches / NewUid (for the sign-in stand-ins), Save
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -107,8 +107,24 @@ namespace Firebase.Database
             return record;
         }
 
-        /// <summary>How a password is kept in a user record.</summary>
-        public static string HashPassword(string password)
+        /// <summary>Adds a user who signs in with e-mail and password; returns its uid and record.</summary>
+        public JProperty AddPasswordUser(string email, string password)
+        {
+            string uid = NewUid();
+            lock (Sync)
+            {
+                AddUser(uid, new JObject { { "email", email }, { "password", HashPassword(password) }, { "anonymous", false } });
+                return Users.Property(uid);
+            }
+        }
+
+        public static bool PasswordMatches(JProperty user, string password)
+        {
+            return (string)user.Value["password"] == HashPassword(password);
+        }
+
+        // How a password is kept in a user record.
+        static string HashPassword(string password)
         {
             using (var sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? "")));

@@ -161,16 +161,12 @@ namespace Servers
                         if (user != null)
                             error = "EMAIL_EXISTS";
                         else
-                        {
-                            string uid = DatabaseStore.NewUid();
-                            user = new JProperty(uid, store.AddUser(uid, new JObject { { "email", email },
-                                { "password", DatabaseStore.HashPassword((string)body["password"]) }, { "anonymous", false } }));
-                        }
+                            user = store.AddPasswordUser(email, (string)body["password"]);
                         break;
                     case "verifyPassword":
                         if (user == null)
                             error = "EMAIL_NOT_FOUND";
-                        else if ((string)user.Value["password"] != DatabaseStore.HashPassword((string)body["password"]))
+                        else if (!DatabaseStore.PasswordMatches(user, (string)body["password"]))
                             error = "INVALID_PASSWORD";
                         break;
                     case "getAccountInfo":
