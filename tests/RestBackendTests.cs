@@ -110,6 +110,7 @@ namespace Tests
 
             Set(node.Child("b"), "null");
             Assert.True(EngineHost.RunUntil(() => children.Contains("Removed b null"), 5000));
+            Same("{\"a\":3}", late);
 
             pets.OnValueChange -= onValue;
             pets.OnValueChange -= onLate;
