@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using Firebase.Database;
 using Jalvavel.Ozobase;
@@ -50,6 +51,27 @@ namespace Tests
             Assert.Equal(Account.Errors.None, Await<Account.Errors>(done => account.SignInWithUsernameAndPassword(name.ToUpperInvariant(), "secret1", false, done)));
             Assert.True(account.UserIsSignedIn);
             Assert.Equal(Names.NormalizedName(name), account.Username);
+
+            // A reset for a child account is refused while an adult is signed in: it would switch back ends.
+            Assert.Equal(Account.Errors.Unknown, Await<Account.Errors>(done => account.PasswordReset(name, true, done)));
+            Assert.False(account.IsChildAccount);
+
+            // With no e-mail suffix set, the user name is the whole e-mail.
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "config.json")));
+            ((JObject)config["firebase"]["database"]["adult"]).Remove("usernameEmailSuffix");
+            string file = Path.Combine(Application.persistentDataPath, "config.json");
+            File.WriteAllText(file, config.ToString());
+            Environment.SetEnvironmentVariable("APP_CONFIG", file);
+            try
+            {
+                var bare = new Account();
+                Assert.True(EngineHost.RunUntil(() => bare.UserIsSignedIn));
+                Assert.Equal(Names.NormalizedName(name) + "@adult-users.example", bare.Username);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APP_CONFIG", null);
+            }
             account.SignOut();
         }
 

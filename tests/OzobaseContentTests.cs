@@ -69,6 +69,15 @@ namespace Tests
             Assert.NotEqual(first, (string)Stored("assets/liveVersion"));
             Assert.Null(Stored("assets/versions/" + first));
             Assert.Equal(2, Stored("assets/versions/" + (string)Stored("assets/liveVersion") + "/fileData").Count());
+
+            // Data missing from the version read is an error; an upload of an empty folder lists nothing.
+            Assert.Equal(Assets.Errors.Unknown, Await<Assets.Errors>(d => assets.Fetch(check, (info, bytes, error) => d(error))));
+            string empty = Path.Combine(Application.persistentDataPath, "empty");
+            Directory.CreateDirectory(empty);
+            Assert.Null(Await<string>(d => assets.Upload(empty, 4, false, parse, d)));
+            files.Clear();
+            Assert.Equal(Assets.Errors.None, Await<Assets.Errors>(d => assets.Explore(dir => true, files.Add, d)));
+            Assert.Empty(files);
         }
 
         [Fact]
@@ -85,7 +94,8 @@ namespace Tests
                 return Await<string>(d => content.Create(UserContent.Types.recording, null, name, "about " + name, lists, bytes, with, d));
             };
 
-            string id = create("first", sandbox, new[] { friend });
+            // The creator is always a viewer, also when the share list names it again.
+            string id = create("first", sandbox, new[] { friend, me });
             Assert.NotNull(id);
             Assert.Equal(bytes, Await<byte[]>(d => content.Fetch(id, d)));
             var view = Stored("content/viewers/" + friend + "/views/" + id);
@@ -119,6 +129,7 @@ namespace Tests
             Assert.Equal(bytes, Await<byte[]>(d => content.Fetch(id, d)));
             Assert.True(Await<bool>(d => content.Delete(third, d)));
             Assert.Null(Stored("content/data/" + third));
+            Assert.Null(Await<byte[]>(d => content.Fetch(third, d)));
         }
 
         [Fact]

@@ -119,6 +119,13 @@ namespace Tests
             StoredWhen("user/statuses/" + me + "/online", v => (bool)v);
             SignOut();
             StoredWhen("user/statuses/" + me + "/online", v => !(bool)v);
+
+            // Signing in again keeps the account's creation time.
+            long created = (long)Stored("user/creationTimes/" + me);
+            System.Threading.Thread.Sleep(5);
+            Assert.Equal(Account.Errors.None, Await<Account.Errors>(d => Oz.Account.SignInWithUsernameAndPassword(name, "secret1", false, d)));
+            EngineHost.RunFrames(5);
+            Assert.Equal(created, (long)Stored("user/creationTimes/" + me));
         }
 
         [Fact]

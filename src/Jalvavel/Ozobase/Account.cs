@@ -108,6 +108,15 @@ namespace Jalvavel.Ozobase
 
 		public void PasswordReset(string username, bool childAccount, Action<Errors> onResult)
 		{
+			// A reset for the other account type would switch back ends under a signed-in or
+			// authenticating user, so it is refused then.
+			if ((UserIsSignedIn || IsAuthenticating) && childAccount != IsChildAccount)
+			{
+				Elog<Account>.Error("Cannot reset the password of the other account type if signed in!");
+				onResult(Errors.Unknown);
+				return;
+			}
+
 			SetupFirebaseApp(childAccount, () =>
 			{
 				UserAuth.SendPasswordResetEmail(UsernameToEmail(username), err =>
@@ -401,7 +410,8 @@ namespace Jalvavel.Ozobase
 				UserId = signedIn ? auth.CurrentUser.UserInfo.Uid : string.Empty;
 				// The username is recovered by removing the suffix from the email; an empty suffix
 				// leaves the whole email as the username.
-				Username = signedIn ? auth.CurrentUser.UserInfo.Email.Replace(UsernameEmailSuffix, string.Empty) : string.Empty;
+				Username = !signedIn ? string.Empty : string.IsNullOrEmpty(UsernameEmailSuffix) ? auth.CurrentUser.UserInfo.Email
+					: auth.CurrentUser.UserInfo.Email.Replace(UsernameEmailSuffix, string.Empty);
 
 				authChangedEvents(signedIn ? Changes.SignedIn : Changes.SignedOut);
 			}

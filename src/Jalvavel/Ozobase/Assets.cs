@@ -35,12 +35,17 @@ namespace Jalvavel.Ozobase {
                                 DirInfosRef.SingleValueChange((dirInfoSnapshot, dirInfoError) => {
                                     if (dirInfoError == null)
                                     {
-                                        var dirIds = dirInfoSnapshot.DeserializeObject<Dictionary<string, DirInfo>>();
+                                        // An upload with no files leaves no listing at all.
+                                        var dirIds = dirInfoSnapshot.DeserializeObject<Dictionary<string, DirInfo>>() ?? new Dictionary<string, DirInfo>();
                                         // The counter is shared by every directory read that is
                                         // still outstanding. It starts at the directory count so
                                         // that onFinish fires only once the last one has been
-                                        // accounted for.
+                                        // accounted for, or at once when there is none.
                                         var counter = new Counter { Count = dirIds.Count };
+                                        if (counter.Count == 0 && onFinish != null)
+                                        {
+                                            onFinish(Errors.None);
+                                        }
                                         foreach (var kvp in dirIds)
                                         {
                                             if (shouldGrabFileInfosForDirectory(kvp.Value))
@@ -92,7 +97,9 @@ namespace Jalvavel.Ozobase {
                 if (versionError == null)
                 {
                     FileDataRef.Child(fileInfo.id).SingleValueChange((snapshot, error) => {
-                        if (error == null)
+                        // Data missing from the cached version, e.g. one a later upload deleted,
+                        // is reported as an error.
+                        if (error == null && snapshot.Exists)
                         {
                             handleAssetData(fileInfo, Convert.FromBase64String(snapshot.DeserializeObject<string>()), Errors.None);
                         }
@@ -314,6 +321,8 @@ namespace Jalvavel.Ozobase {
                         }
                         catch (Exception e)
                         {
+                            // Nothing was written: later reads go back to the live version.
+                            CurrentVersionedRoot = prevVersionedRootKey == null ? null : VersionedAssetsRootRef(prevVersionedRootKey);
                             onComplete(e.ToString());
                             return;
                         }
@@ -422,8 +431,9 @@ namespace Jalvavel.Ozobase {
         private static void WriteFileDescriptorInfo(string filePath, Crc.FileDescriptorInfo info)
         {
             var hdrFilePath = new StringBuilder(Path.GetExtension(filePath));
-            // This assumes an extension of at least one character. A file with no extension leaves
-            // the builder empty.
+            // A file with no extension gets the extension ".$", which Upload skips like any header.
+            if (hdrFilePath.Length == 0)
+                hdrFilePath.Append(".$");
             hdrFilePath[hdrFilePath.Length - 1] = '$';
             hdrFilePath = new StringBuilder(Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath)) + hdrFilePath);
 
@@ -482,7 +492,7 @@ namespace Jalvavel.Ozobase {
 
             public static FileDescriptorInfo GetFileDescriptorInfo(string filePath, uint maxBlockSize, uint fileSize)
             {
-                using (var sourceFs = new FileStream(filePath, FileMode.Open))
+                using (var sourceFs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     uint[] blocks;
                     // This is the number of blocks, rounded up. For example, a length of 10 with a

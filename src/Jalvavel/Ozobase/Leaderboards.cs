@@ -49,7 +49,9 @@ namespace Jalvavel.Ozobase
             Leaderboardref(leaderboard).Child(uid).RunJsonTransaction( jsonIn =>
                 {
                     // A missing node arrives as the literal JSON text "null", so the first write
-                    // for a user stores the entry as given, whatever the update type.
+                    // for a user stores the entry as given, whatever the update type. Each run
+                    // starts again from the given entry.
+                    var newEntry = entry;
                     if(jsonIn != "null")
                     {
                         var currentEntry = JsonUtility.FromJson<Entry>(jsonIn);
@@ -59,20 +61,20 @@ namespace Jalvavel.Ozobase
                             case UpdateTypes.Accumulate:
                                 // Accumulate adds the incoming score to the stored one, e.g.
                                 // stored 12 plus incoming 5 gives 17.
-                                entry.score += currentEntry.score;
+                                newEntry.score += currentEntry.score;
                                 break;
                             case UpdateTypes.Min:
-                                entry.score = Math.Min(entry.score, currentEntry.score);
+                                newEntry.score = Math.Min(newEntry.score, currentEntry.score);
                                 break;
                             case UpdateTypes.Max:
-                                entry.score = Math.Max(entry.score, currentEntry.score);
+                                newEntry.score = Math.Max(newEntry.score, currentEntry.score);
                                 break;
                         }
                     }
 
                     // The returned JSON replaces the node, so botId and userId come from the
                     // incoming entry rather than the stored one.
-                    return JsonUtility.ToJson(entry);
+                    return JsonUtility.ToJson(newEntry);
                 }, (result, error)=>
                 {
                     if(error != null)

@@ -158,11 +158,14 @@ namespace Jalvavel.Ozobase
 
         public void Share(string contentId, IEnumerable<string> shareWithIds, string name, string description, IEnumerable<Lists> lists, Action<bool> onComplete)
         {
+            if(lists == null)
+                lists = new Lists[0];
+
             // Share reuses the stored type, creator and create time, so only existing content can
             // be shared.
             DataRef(contentId).Child("attributes").SingleValueChangeIfConnected((attribSS, attribErr)=>
             {
-                if (attribErr == null)
+                if (attribErr == null && attribSS.Exists)
                 {
                     ShareInternal(contentId, shareWithIds, name, description, attribSS.DeserializeObject<DataContent.Attributes>(), lists, onComplete);
                 }
@@ -177,9 +180,9 @@ namespace Jalvavel.Ozobase
         {
             DataRef(contentId).Child("binary").SingleValueChangeIfConnected((rf, err)=>
             {
-                // onComplete is always called here; a missing binary makes decoding fail rather
-                // than returning null.
-                onComplete((err != null)  ? null : Convert.FromBase64String(rf.DeserializeObject<string>()));
+                // onComplete is always called here, with null on an error or a missing binary.
+                var binary = (err != null) ? null : rf.DeserializeObject<string>();
+                onComplete((binary == null) ? null : Convert.FromBase64String(binary));
             });
         }
 
@@ -233,12 +236,12 @@ namespace Jalvavel.Ozobase
             });
 
             var childPaths = new Dictionary<string, string>();
-            // A duplicate id throws on Add; every recipient's view and the data's viewer mark go
+            // A repeated id is written once; every recipient's view and the data's viewer mark go
             // out in one atomic update.
             foreach(var id in shareWithIds)
             {
-                childPaths.Add("viewers/" + id + "/views/" + contentId, shareAttribs);
-                childPaths.Add("data/"    + contentId + "/viewers/" + id, ServerValue.TimestampJson);
+                childPaths["viewers/" + id + "/views/" + contentId] = shareAttribs;
+                childPaths["data/"    + contentId + "/viewers/" + id] = ServerValue.TimestampJson;
 
                 Elog<UserContent>.Spam("Sharing with: " + id);
             }

@@ -163,7 +163,12 @@ namespace Jalvavel.Ozobase
                     OzobaseManager.Inst.Names.Reserve(Names.Domains.Usernames, displayUserName, userId, ok =>
                     {
                         if (ok)
+                        {
+                            // Only a newly reserved name marks a new account, so an existing
+                            // account keeps its creation time.
+                            CreationTimeRef(userId).SerializeObject(ServerValue.TimestampObj);
                             ProfileRef(OzobaseManager.Inst.Account.UserId).Child("username").SerializeObjectIfConnected(displayUserName, (dref, derr) => onFinish(derr == null), false);
+                        }
                         else
                             onFinish(false);
                     });
@@ -172,8 +177,6 @@ namespace Jalvavel.Ozobase
                 {
                     ProfileRef(OzobaseManager.Inst.Account.UserId).Child("username").SerializeObjectIfConnected(nameInfo.display, (dref, derr) => onFinish(derr == null), false);
                 }
-
-                CreationTimeRef(userId).SerializeObject(ServerValue.TimestampObj);
             });
         }
 
