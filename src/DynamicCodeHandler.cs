@@ -21,16 +21,18 @@ public class DynamicCodeHandler : MonoBehaviour {
     /// <summary>
     /// Active cells are packed left to right one cellWidth apart, centred in their slot. For
     /// example, baseOffset 1 and cellWidth 100 give x = 150, 250, 350. Inactive cells are parked at
-    /// the first slot. Runs every frame from Update.
+    /// the first slot. Runs every frame from Update; the view is reset only when a cell moved, so a
+    /// drag is kept.
     /// </summary>
     void resetPositions() {
         int count = baseOffset;
-        scroll.ResetPosition();
+        bool moved = false;
         foreach (GameObject cell in cells) {
             if (cell.activeSelf) {
                 Vector3 updatedPos = new Vector3(count * cellWidth + cellWidth / 2, 0, 0);
                 if (updatedPos.x != cell.transform.localPosition.x) {
                     cell.transform.localPosition = updatedPos;
+                    moved = true;
                     // Turning the sprite off and on again is done only when the cell actually
                     // moved.
                     cell.GetComponent<UISprite>().enabled = false;
@@ -44,8 +46,10 @@ public class DynamicCodeHandler : MonoBehaviour {
             }
         }
         // Bounds are recomputed after the cells move, so the reset fits the new content.
-        scroll.InvalidateBounds();
-        scroll.ResetPosition();
+        if (moved) {
+            scroll.InvalidateBounds();
+            scroll.ResetPosition();
+        }
     }
 
 }

@@ -154,6 +154,7 @@ public class TuneUp : MonoBehaviour {
         foreach (UIButton button in innerChoices)
         {
             button.SetState(UIButtonColor.State.Normal, true);
+            button.enabled = true;
         }
 
         obj.GetComponent<UIButton>().enabled = false;
@@ -167,6 +168,7 @@ public class TuneUp : MonoBehaviour {
         foreach (UIButton button in innerChoices)
         {
             button.SetState(UIButtonColor.State.Normal, true);
+            button.enabled = true;
         }
 
         obj.GetComponent<UIButton>().enabled = false;
@@ -180,6 +182,7 @@ public class TuneUp : MonoBehaviour {
         foreach (UIButton button in innerChoices)
         {
             button.SetState(UIButtonColor.State.Normal, true);
+            button.enabled = true;
         }
 
         obj.GetComponent<UIButton>().enabled = false;
@@ -193,6 +196,7 @@ public class TuneUp : MonoBehaviour {
         foreach (UIButton button in innerChoices)
         {
             button.SetState(UIButtonColor.State.Normal, true);
+            button.enabled = true;
         }
 
         obj.GetComponent<UIButton>().enabled = false;
@@ -206,6 +210,7 @@ public class TuneUp : MonoBehaviour {
         foreach (UIButton button in innerChoices)
         {
             button.SetState(UIButtonColor.State.Normal, true);
+            button.enabled = true;
         }
 
         obj.GetComponent<UIButton>().enabled = false;
@@ -219,6 +224,7 @@ public class TuneUp : MonoBehaviour {
         foreach (UIButton button in innerChoices)
         {
             button.SetState(UIButtonColor.State.Normal, true);
+            button.enabled = true;
         }
 
         obj.GetComponent<UIButton>().enabled = false;

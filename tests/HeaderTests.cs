@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Draw;
 using Jalvavel.Ozobase;
 using UnityEngine;
@@ -62,10 +64,14 @@ namespace Tests
             Click("Back");
             Assert.Equal("MainMenu", Header.nextPanel.name);
 
-            // A HeaderSkip presses header buttons in turn; Back past the first panel stays there.
+            // A HeaderSkip presses header buttons in turn, one a frame; Back past the first panel stays there.
+            Click("Start");
+            Click("challenge_1");
             var skip = new GameObject("HeaderSkip").AddComponent<HeaderSkip>();
-            skip.buttonsToPress.AddRange(new[] { "Back", "Back" });
-            Assert.True(EngineHost.RunUntil(() => skip == null));
+            skip.buttonsToPress.AddRange(new[] { "Back", "Back", "Back", "Back" });
+            var seen = new List<string>();
+            Assert.True(EngineHost.RunUntil(() => { seen.Add(Header.nextPanel.name); return skip == null; }));
+            Assert.Equal(new[] { "Challenge", "ModeMenu", "MainMenu", "Home" }, seen.Distinct());
             Assert.Equal("Home", Header.nextPanel.name);
         }
 

@@ -87,10 +87,17 @@ namespace Tests
             Click("FreeStyleGame");
             Assert.Equal(new[] { 50f, 150f, 250f }, new[] { "Code1", "Code2", "Code3" }.Select(X));
 
+            // A drag stays where it was taken to; a change of the cells resets the view.
+            var scroll = Find("CodeScroll").GetComponent<UIScrollView>();
+            float start = scroll.transform.localPosition.x;
+            scroll.Scroll(-80);
+            EngineHost.RunFrame();
+            Assert.Equal(start - 80, scroll.transform.localPosition.x);
             GameObject code2 = Find("Code2");
             code2.SetActive(false);
             EngineHost.RunFrame();
             Assert.Equal(150, X("Code3"));
+            Assert.Equal(start, scroll.transform.localPosition.x);
             Assert.Equal(50, code2.transform.localPosition.x);
             code2.SetActive(true);
             EngineHost.RunFrame();

@@ -171,6 +171,8 @@ namespace Tests
             Assert.Equal(new[] { "Ann", "Bob" }, players.Select(p => p.name));
             Assert.Null(players[0].tex);
             Assert.Equal(new[] { 3, 2 }, new[] { players[1].tex.width, players[1].tex.height });
+            SavedGameManager.UpdatePlayer(0, new SavedGameManager.Player("Anna", ""));
+            Assert.Equal(new[] { "Anna", "Bob" }, SavedGameManager.Players.Select(p => p.name));
 
             SavedGameManager.Game[] games = SavedGameManager.Games;
             Assert.Equal(new[] { "Later", "Duo" }, games.Select(g => g.name));

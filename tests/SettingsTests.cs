@@ -113,6 +113,7 @@ namespace Tests
             Assert.NotNull(Find("SpeedText"));
             Assert.Equal(UIButtonColor.State.Normal, Find("slow").GetComponent<UIButton>().state);
             Assert.Equal(UIButtonColor.State.Disabled, Find("fast").GetComponent<UIButton>().state);
+            Assert.True(Find("slow").GetComponent<UIButton>().enabled);
 
             // Tuning the motors hides TuneUp's header until another section is chosen.
             Click("TuneMotorsButton");

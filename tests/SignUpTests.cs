@@ -111,7 +111,8 @@ namespace Tests
         public void AChildSignsUpWithAWordListName()
         {
             StartSignUp();
-            Turn("Year", "2016");
+            // The year wheel runs up to this year.
+            Turn("Year", (DateTime.Now.Year - 5).ToString());
             Next("ChildUsername");
 
             // Three words joined, one from each wheel; a combination no one has taken yet.

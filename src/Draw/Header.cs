@@ -47,17 +47,26 @@ public class Header : BaseSceneController {
     AudioSource outcomeButtonSound;
 
     int noOfPlayersSelected = 2; // default to 2 players
+    bool skipping = false;
 
     /// <summary>
-    /// A HeaderSkip in the scene starts a Skip coroutine on every frame while it lives.
+    /// A HeaderSkip in the scene starts one chain of Skip coroutines, which runs until its queue is
+    /// empty.
     /// </summary>
     void Update()
     {
-        HeaderSkip skip = FindObjectOfType<HeaderSkip>();
+        HeaderSkip skip = skipping ? null : FindObjectOfType<HeaderSkip>();
         if (skip)
         {
+            skipping = true;
             StartCoroutine(Skip());
         }
+    }
+
+    // Disabling stops the chain, so the next Update may start another.
+    void OnDisable()
+    {
+        skipping = false;
     }
 
     /// <summary>
@@ -85,7 +94,12 @@ public class Header : BaseSceneController {
             else
             {
                 Destroy(obj);
+                skipping = false;
             }
+        }
+        else
+        {
+            skipping = false;
         }
     }
 

@@ -128,6 +128,7 @@ namespace Luck {
 
 		public static void UpdatePlayer(int ind, Player player) {
 			mPlayers[ind] = player;
+			Flush();
 		}
 
 		/// <summary>

@@ -131,7 +131,7 @@ namespace RegistrationSteps
             monthGrid = birthdayMonth.transform.parent.GetComponentInChildren<UIGrid>();
             yearGrid = birthdayYear.transform.parent.GetComponentInChildren<UIGrid>();
             dayGrid = birthdayDay.transform.parent.GetComponentInChildren<UIGrid>();
-            CreateGridNumbers(yearGrid, 2016, 1900);
+            CreateGridNumbers(yearGrid, DateTime.Now.Year, 1900);
             CreateGridNumbers(dayGrid, 1, 31);
             SetGridOptions(monthGrid, monthStrings);
         }
@@ -143,11 +143,11 @@ namespace RegistrationSteps
             yield return null; // Wait until easy font has had a chance to instantiate
             yield return null; // Wait until the frame after the easy fonts instantiate
             yield return null;
-            // Child indexes pick the starting selection: day 2, February, and 2016 minus 16, which
-            // is 2000.
+            // Child indexes pick the starting selection: day 2, February, and the year 2000, counted
+            // back from the current year at the top.
             birthdayDay.CenterOn(dayGrid.GetChild(1));
             birthdayMonth.CenterOn(monthGrid.GetChild(1));
-            birthdayYear.CenterOn(yearGrid.GetChild(16));
+            birthdayYear.CenterOn(yearGrid.GetChild(DateTime.Now.Year - 2000));
         }
 
         private static int MonthStringToInt(string monthStr)
