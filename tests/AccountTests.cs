@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Firebase.Database;
 using Jalvavel.Ozobase;
@@ -138,6 +139,16 @@ namespace Tests
             database.GoOnline();
             EngineHost.RunUntil(() => connected.Count == 3);
             Assert.Equal(new[] { true, false, true }, connected);
+
+            // Every continuation registered on one back-end task runs on the main thread.
+            var task = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            var ran = new List<string>();
+            _FirebaseImpl.Google.AsyncCallbackMgr.ContinueOnMainThreadWith(task.Task, t => ran.Add("first"));
+            _FirebaseImpl.Google.AsyncCallbackMgr.ContinueOnMainThreadWith(task.Task, t => ran.Add("second"));
+            task.SetResult(true);
+            EngineHost.RunUntil(() => ran.Count == 2);
+            EngineHost.RunFrames(3);
+            Assert.Equal(new[] { "first", "second" }, ran.OrderBy(r => r));
         }
     }
 }

@@ -139,6 +139,16 @@ namespace Tests
             Await<AuthResult>(d => auth.SignInWithEmailAndPassword(first, "secret1", (r, e) => { Assert.Null(e); d(r); }));
             Assert.Equal(uid, auth.CurrentUser.UserInfo.Uid);
 
+            // The cached sign-in keeps a refresh token, not the password; a restarted app trades it for a token.
+            var key = typeof(_FirebaseImpl.REST.Auth).GetField("cucode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            string cached = _FirebaseImpl.REST.Obfuscation.Decrypt(PlayerPrefs.GetString("FirebaseEvREST_CachedAuth" + server.Url), (string)key.GetValue(null));
+            Assert.DoesNotContain("secret1", cached);
+            _FirebaseImpl.REST.WebHack.BaseSecureTokenUrl = server.Url + "/securetoken/v1";
+            var restarted = (_FirebaseImpl.REST.Auth)_FirebaseImpl.REST.Auth.GetInst(_FirebaseImpl.REST.App.Create(new EvFirebase.AppOptions { DatabaseUrl = server.Url, ApiKey = "stand-in" }));
+            Assert.Equal(uid, restarted.CurrentUser.UserInfo.Uid);
+            Assert.True(EngineHost.RunUntil(() => restarted.Token != null, 5000));
+            Assert.Null(Await<AuthError>(d => ((_FirebaseImpl.REST.User)restarted.CurrentUser).NonQueuedReload(d)));
+
             Assert.Null(Await<AuthError>(d => auth.SendPasswordResetEmail(first, d)));
             Assert.Equal(AuthError.Codes.EMAIL_NOT_FOUND, Await<AuthError>(d => auth.SendPasswordResetEmail("nobody@mail.example", d)).Code);
             auth.SignOut();

@@ -475,8 +475,11 @@ namespace _FirebaseImpl.Google
                     // A late subscriber missed the earlier Added events. It gets one synthetic
                     // Added per current child, with an empty previous name, and joins
                     // onChildChange only after that. On a read error, it joins without the
-                    // synthetic events.
+                    // synthetic events. Removed before the read completes, it gets nothing.
+                    pendingListeners.Add(value);
                     SingleValueChange((snap, err) => {
+                        if (!pendingListeners.Remove(OnChildChangeTemp))
+                            return;
                         if (err == null) {
                             foreach (var child in snap.Children) {
 								OnChildChangeTemp(DatabaseChildUpdateTypes.Added, child, string.Empty);
@@ -498,6 +501,7 @@ namespace _FirebaseImpl.Google
                 }
             }
             remove {
+                pendingListeners.Remove(value);
 				onChildChange -= value;
             }
         }
@@ -510,7 +514,10 @@ namespace _FirebaseImpl.Google
                 if (valueListenersRegistered) {
                     // Fake an initial value event for the new listener.
                     var OnValueChangeTemp = value;
+                    pendingListeners.Add(value);
                     SingleValueChange((snap, err) => {
+                        if (!pendingListeners.Remove(OnValueChangeTemp))
+                            return;
                         OnValueChangeTemp(snap);
                         // Still need to add part after we get this single value
                         // listener completed.
@@ -525,6 +532,7 @@ namespace _FirebaseImpl.Google
                 }
             }
             remove {
+                pendingListeners.Remove(value);
                 onValueChange -= value;
             }
             
@@ -621,36 +629,50 @@ namespace _FirebaseImpl.Google
 
         /// <summary>
         /// Native events can arrive off the main thread, so the dispatch is queued. Events that
-        /// carry a DatabaseError are dropped without a callback.
+        /// carry a DatabaseError raise OnCancelled instead.
         /// </summary>
         private void OnChildAdded(object obj, Firebase.Database.ChildChangedEventArgs args) {
             if (args.DatabaseError == null) {
                 AsyncCallbackMgr.Enqueue(() => { onChildChange(DatabaseChildUpdateTypes.Added, DatabaseUtil.GetSnapshot(args.Snapshot), args.PreviousChildName); });
+            } else {
+                Cancelled(args.DatabaseError);
             }
         }
 
         private void OnChildChanged(object obj, Firebase.Database.ChildChangedEventArgs args) {
             if (args.DatabaseError == null) {
                 AsyncCallbackMgr.Enqueue(() => { onChildChange(DatabaseChildUpdateTypes.Changed, DatabaseUtil.GetSnapshot(args.Snapshot), args.PreviousChildName); });
+            } else {
+                Cancelled(args.DatabaseError);
             }
         }
 
         private void OnChildMoved(object obj, Firebase.Database.ChildChangedEventArgs args) {
             if (args.DatabaseError == null) {
                 AsyncCallbackMgr.Enqueue(() => { onChildChange(DatabaseChildUpdateTypes.Moved, DatabaseUtil.GetSnapshot(args.Snapshot), args.PreviousChildName); });
+            } else {
+                Cancelled(args.DatabaseError);
             }
         }
 
         private void OnChildRemoved(object obj, Firebase.Database.ChildChangedEventArgs args) {
             if (args.DatabaseError == null) {
                 AsyncCallbackMgr.Enqueue(() => { onChildChange(DatabaseChildUpdateTypes.Removed, DatabaseUtil.GetSnapshot(args.Snapshot), args.PreviousChildName); });
+            } else {
+                Cancelled(args.DatabaseError);
             }
         }
 
         private void OnValueChanged(object obj, Firebase.Database.ValueChangedEventArgs args) {
             if (args.DatabaseError == null) {
                 AsyncCallbackMgr.Enqueue(() => { onValueChange(DatabaseUtil.GetSnapshot(args.Snapshot)); });
+            } else {
+                Cancelled(args.DatabaseError);
             }
+        }
+
+        private void Cancelled(Firebase.Database.DatabaseError error) {
+            AsyncCallbackMgr.Enqueue(() => { OnCancelled(new DatabaseError(DatabaseError.Codes.UNKNOWN_ERROR, error.Message, error.Message)); });
         }
 
         /// <summary>
@@ -682,6 +704,8 @@ namespace _FirebaseImpl.Google
         /// proxy.
         /// </summary>
         private bool valueListenersRegistered = false;
+        // Late subscribers whose first single read has not completed yet.
+        private readonly List<Delegate> pendingListeners = new List<Delegate>();
         /// <summary>
         /// Starts with a no-op handler, so invoking it never meets a null delegate, even after
         /// every subscriber is removed.

@@ -6,6 +6,7 @@
 //  - the identity toolkit's sign-in: POST /identitytoolkit/v3/relyingparty/ signupNewUser, verifyPassword,
 //    getAccountInfo (an idToken this server issued) and getOobConfirmationCode (only printed), with users kept
 //    as the Firebase SDK stand-in keeps them, errors as {"error": {"code": 400, "message": "EMAIL_EXISTS"}};
+//    and the secure token service: POST /securetoken/v1/token trades a refresh token it issued for a new idToken;
 //  - the CleanSpeak filter: POST /content/item/filter with {"content": text} answers {"replacement": text},
 //    each word of the word-list file (one a line) replaced by asterisks (whole words, any case).
 // StandInServer.Start(port, wordListPath) (port 0: a free one) runs it until Dispose.
@@ -30,9 +31,10 @@ namespace Servers
         readonly List<Subscriber> streams = new List<Subscriber>();
         readonly Regex words;
         readonly DatabaseStore store;
-        // idToken -> uid of each sign-in this server answered.
+        // idToken (and "refresh:" + refreshToken) -> uid of each sign-in this server answered.
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         const string SignInPath = "/identitytoolkit/v3/relyingparty/";
+        const string TokenPath = "/securetoken/v1/token";
 
         /// <summary>The base URL, e.g. http://127.0.0.1:5000 (also the database URL and cleanspeak.url).</summary>
         public string Url { get; private set; }
@@ -101,9 +103,9 @@ namespace Servers
                     Reply(res, 200, new JObject { { "replacement", replaced } }.ToString(Formatting.None));
                     return;
                 }
-                if (req.HttpMethod == "POST" && path.StartsWith(SignInPath))
+                if (req.HttpMethod == "POST" && (path.StartsWith(SignInPath) || path == TokenPath))
                 {
-                    SignIn(res, path.Substring(SignInPath.Length), (JObject)DatabaseStore.Parse(body));
+                    SignIn(res, path == TokenPath ? "token" : path.Substring(SignInPath.Length), (JObject)DatabaseStore.Parse(body));
                     return;
                 }
                 if (!path.EndsWith(".json"))
@@ -170,12 +172,13 @@ namespace Servers
                             error = "INVALID_PASSWORD";
                         break;
                     case "getAccountInfo":
+                    case "token":
                         string owner;
                         lock (tokens)
-                            tokens.TryGetValue((string)body["idToken"] ?? "", out owner);
+                            tokens.TryGetValue(endpoint == "token" ? "refresh:" + (string)body["refresh_token"] : (string)body["idToken"] ?? "", out owner);
                         user = owner == null ? null : store.Users.Property(owner);
                         if (user == null)
-                            error = "INVALID_ID_TOKEN";
+                            error = endpoint == "token" ? "INVALID_REFRESH_TOKEN" : "INVALID_ID_TOKEN";
                         break;
                     case "getOobConfirmationCode":
                         if (user == null)
@@ -205,11 +208,18 @@ namespace Servers
             }
             else
             {
-                string token = Guid.NewGuid().ToString("N");
+                string token = Guid.NewGuid().ToString("N"), refresh = (string)body["refresh_token"] ?? Guid.NewGuid().ToString("N");
                 lock (tokens)
+                {
                     tokens[token] = user.Name;
-                answer = new JObject { { "localId", user.Name }, { "email", email }, { "idToken", token },
-                    { "refreshToken", Guid.NewGuid().ToString("N") }, { "expiresIn", 3600 }, { "registered", endpoint == "verifyPassword" } };
+                    tokens["refresh:" + refresh] = user.Name;
+                }
+                if (endpoint == "token")
+                    answer = new JObject { { "id_token", token }, { "refresh_token", refresh }, { "user_id", user.Name },
+                        { "expires_in", "3600" }, { "token_type", "Bearer" } };
+                else
+                    answer = new JObject { { "localId", user.Name }, { "email", email }, { "idToken", token },
+                        { "refreshToken", refresh }, { "expiresIn", 3600 }, { "registered", endpoint == "verifyPassword" } };
             }
             Reply(res, 200, answer.ToString(Formatting.None));
         }

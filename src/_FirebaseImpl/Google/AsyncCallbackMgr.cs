@@ -101,9 +101,8 @@ namespace  _FirebaseImpl.Google
 		{
 			if (timeOut > 0) 
 			{
-				// Entries are keyed by the task's hash code. Registering the same task again
-				// overwrites its earlier entry.
-				var hash = task.GetHashCode();
+				// Each registration has an entry of its own, so every continuation on one task runs.
+				var hash = System.Threading.Interlocked.Increment(ref lastEntryKey);
 				var ae = new ActionEntry()
 				{
 					Action = continueWith,
@@ -123,7 +122,7 @@ namespace  _FirebaseImpl.Google
 						if (actionsByTaskHash.TryGetValue(hash, out v)) {
 							actionsByTaskHash.Remove(hash);
 							lock (queuedActions) {
-								queuedActions.Enqueue(ae.Action);
+								queuedActions.Enqueue(v.Action);
 							}
 						}
 					}
@@ -144,5 +143,6 @@ namespace  _FirebaseImpl.Google
 		/// </summary>
 		private static Queue<Action> queuedActions = new Queue<Action>();
 		private static Dictionary<int, ActionEntry> actionsByTaskHash = new Dictionary<int, ActionEntry>();
+		private static int lastEntryKey;
 	}
 }

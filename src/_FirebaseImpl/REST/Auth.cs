@@ -149,7 +149,30 @@ namespace _FirebaseImpl.REST
 
         private void RefreshToken(CacheAuth cachedAuth, Action<AuthResult, AuthError> onComplete)
         {
-            AuthenticateUser("/verifyPassword", cachedAuth.AuthProfiderId, cachedAuth.AuthRequestBody, onComplete);
+            IsAuthenticating = true;
+            ++AnyAuthenitcating;
+
+            var headers = new Dictionary<string, string>()
+            {
+                {"key", AppInst.Options.ApiKey}
+            };
+
+            // The cached body holds the refresh token, never the password.
+            Http.Request(Http.Methods.POST, WebHack.BaseSecureTokenUrl + cachedAuth.AuthEndpoint, cachedAuth.AuthRequestBody, headers, result =>
+            {
+                IsAuthenticating = false;
+                --AnyAuthenitcating;
+                if (result.Success && CurrentUser != null)
+                {
+                    ((User)CurrentUser).AuthIDToken = JsonUtility.FromJson<WebHack.TokenResult>(result.Text).id_token;
+                    ((User)CurrentUser).SetProviderId(cachedAuth.AuthProfiderId);
+                    if (onComplete != null)
+                        onComplete(new AuthResult(CurrentUser), null);
+                    onAuthStateChangeInternal(this);
+                }
+                else if (onComplete != null)
+                    onComplete(null, WebHack.AuthErrorFromResult(result));
+            });
         }
 
         private void AuthenticateUser(string endpoint, string providerId, string requestBody, Action<AuthResult, AuthError> onComplete)
@@ -182,11 +205,16 @@ namespace _FirebaseImpl.REST
                                 newUser.SetProviderId(providerId);
                                 CurrentUser = newUser;
 
+                                // Later token refreshes trade the refresh token; the password is not kept.
                                 PlayerPrefs.SetString(CachedUserPrefsKey, EncodeCachedAuth(new CacheAuth()
                                 {
                                     AuthProfiderId = providerId,
-                                    AuthEndpoint = endpoint,
-                                    AuthRequestBody = requestBody,
+                                    AuthEndpoint = WebHack.RefreshTokenEndpoint,
+                                    AuthRequestBody = Json.Serialize(new Dictionary<string, object>()
+                                    {
+                                        {"grant_type", "refresh_token"},
+                                        {"refresh_token", authResult.refreshToken}
+                                    }),
                                 }));
                                 PlayerPrefs.Save();
 

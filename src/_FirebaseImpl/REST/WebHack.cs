@@ -12,6 +12,9 @@ namespace _FirebaseImpl.REST
         public const string ResetPasswordEndpoint = "/getOobConfirmationCode";
         public const string GetAccountInfo = "/getAccountInfo";
         public const string SetAccountInfo = "/setAccountInfo";
+        /// <summary>Where a refresh token is traded for a new idToken; a caller may point it at another server.</summary>
+        public static string BaseSecureTokenUrl = "https://securetoken.googleapis.com/v1";
+        public const string RefreshTokenEndpoint = "/token";
 
         [Serializable]
         public struct AuthResult
@@ -25,6 +28,12 @@ namespace _FirebaseImpl.REST
             public bool registered;
             public string refreshToken;
             public long expiresIn;
+        }
+
+        [Serializable]
+        public struct TokenResult
+        {
+            public string id_token;
         }
 
         //https://firebase.google.com/docs/reference/rest/auth/
