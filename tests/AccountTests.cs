@@ -53,6 +53,12 @@ namespace Tests
             Assert.True(account.UserIsSignedIn);
             Assert.Equal(Names.NormalizedName(name), account.Username);
 
+            // Signing in as another user at once takes that user's id and name.
+            string id = account.UserId, other = Unique("Other ");
+            Assert.Equal(Account.Errors.None, Await<Account.Errors>(done => account.CreateFromUsernameAndPassword(other, "secret1", false, done)));
+            Assert.NotEqual(id, account.UserId);
+            Assert.Equal(Names.NormalizedName(other), account.Username);
+
             // A reset for a child account is refused while an adult is signed in: it would switch back ends.
             Assert.Equal(Account.Errors.Unknown, Await<Account.Errors>(done => account.PasswordReset(name, true, done)));
             Assert.False(account.IsChildAccount);
@@ -67,7 +73,7 @@ namespace Tests
             {
                 var bare = new Account();
                 Assert.True(EngineHost.RunUntil(() => bare.UserIsSignedIn));
-                Assert.Equal(Names.NormalizedName(name) + "@adult-users.example", bare.Username);
+                Assert.Equal(Names.NormalizedName(other) + "@adult-users.example", bare.Username);
             }
             finally
             {

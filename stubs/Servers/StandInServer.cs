@@ -1,4 +1,4 @@
-// Stand-in for two servers that can't be had here, on one HttpListener at http://127.0.0.1:<port>/:
+// Stand-in for the servers that can't be had here, on one HttpListener at http://127.0.0.1:<port>/:
 //  - the Firebase Realtime Database REST API, over the in-memory Firebase.Database.DatabaseStore of the
 //    server's own base URL: GET / PUT / PATCH / DELETE on <path>.json, the query parameters orderBy,
 //    startAt, endAt, equalTo, limitToFirst, limitToLast (JSON values; "auth" accepted, not checked),

@@ -402,12 +402,13 @@ namespace Jalvavel.Ozobase
 		private void OnAuthStateChange(EvFirebase.IAuth auth)
 		{
 			bool signedIn = auth.CurrentUser != null;
-			// Raises an event only when the signed-in state actually flips, so repeated
-			// notifications with no change stay silent.
-			if (signedIn != UserIsSignedIn)
+			string userId = signedIn ? auth.CurrentUser.UserInfo.Uid : string.Empty;
+			// Raises an event only when the signed-in state or the user actually changes, so
+			// repeated notifications with no change stay silent.
+			if (signedIn != UserIsSignedIn || userId != UserId)
 			{
 				UserIsSignedIn = signedIn;
-				UserId = signedIn ? auth.CurrentUser.UserInfo.Uid : string.Empty;
+				UserId = userId;
 				// The username is recovered by removing the suffix from the email; an empty suffix
 				// leaves the whole email as the username.
 				Username = !signedIn ? string.Empty : string.IsNullOrEmpty(UsernameEmailSuffix) ? auth.CurrentUser.UserInfo.Email
