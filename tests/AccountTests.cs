@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Firebase.Database;
@@ -64,21 +63,12 @@ namespace Tests
             Assert.False(account.IsChildAccount);
 
             // With no e-mail suffix set, the user name is the whole e-mail.
-            var config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "config.json")));
-            ((JObject)config["firebase"]["database"]["adult"]).Remove("usernameEmailSuffix");
-            string file = Path.Combine(Application.persistentDataPath, "config.json");
-            File.WriteAllText(file, config.ToString());
-            Environment.SetEnvironmentVariable("APP_CONFIG", file);
-            try
+            WithConfig(config => ((JObject)config["firebase"]["database"]["adult"]).Remove("usernameEmailSuffix"), () =>
             {
                 var bare = new Account();
                 Assert.True(EngineHost.RunUntil(() => bare.UserIsSignedIn));
                 Assert.Equal(Names.NormalizedName(other) + "@adult-users.example", bare.Username);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("APP_CONFIG", null);
-            }
+            });
             account.SignOut();
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using Jalvavel.Ozobase;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -42,6 +43,25 @@ namespace Tests
         protected static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        /// <summary>Runs test with APP_CONFIG naming a copy of config.json that change has edited, then restores APP_CONFIG.</summary>
+        protected static void WithConfig(Action<JObject> change, Action test)
+        {
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "config.json")));
+            change(config);
+            string file = Path.Combine(Path.GetTempPath(), Unique("config-") + ".json");
+            File.WriteAllText(file, config.ToString());
+            Environment.SetEnvironmentVariable("APP_CONFIG", file);
+            try
+            {
+                test();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APP_CONFIG", null);
+                File.Delete(file);
+            }
         }
 
         /// <summary>Runs call and frames until it reports, and returns what it reported.</summary>

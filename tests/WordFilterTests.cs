@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using Newtonsoft.Json.Linq;
 using Servers;
 using UnityEngine;
 using Xunit;
@@ -10,24 +8,14 @@ namespace Tests
     /// <summary>WordFilter against the CleanSpeak stand-in server (word list: darn, heck, drat).</summary>
     public class WordFilterTests : EngineTest
     {
-        /// <summary>Points cleanspeak.url at url through a config copy, runs test with a new WordFilter, restores APP_CONFIG.</summary>
+        /// <summary>Points cleanspeak.url at url through a config copy and runs test with a new WordFilter.</summary>
         static void WithFilter(string url, Action<WordFilter> test)
         {
-            var config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "config.json")));
-            config["cleanspeak"]["url"] = url;
-            string file = Path.Combine(Path.GetTempPath(), Unique("config-") + ".json");
-            File.WriteAllText(file, config.ToString());
-            Environment.SetEnvironmentVariable("APP_CONFIG", file);
-            try
+            WithConfig(config => config["cleanspeak"]["url"] = url, () =>
             {
                 new GameObject("WordFilter", typeof(WordFilter));
                 test(WordFilter.Inst);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("APP_CONFIG", null);
-                File.Delete(file);
-            }
+            });
         }
 
         static Tuple<WordFilter.Results, string> Filter(WordFilter filter, string text)
