@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 8: FAQ pages, search and expand; the Help popup; the how-to videos.</summary>
+    /// <summary>FAQ pages, search and expand; the Help popup; the how-to videos.</summary>
     public class FaqTests : EngineTest
     {
         static List<GameObject> Cells()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 6: the header's panel routing, back history, web content and scene changes.</summary>
+    /// <summary>The header's panel routing, back history, web content and scene changes.</summary>
     public class HeaderTests : EngineTest
     {
         static Header Header { get { return UnityEngine.Object.FindObjectOfType<Header>(); } }

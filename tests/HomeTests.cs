@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 10: the home carousels and their arrows, the code cells, the scale and trigger helpers.</summary>
+    /// <summary>The home carousels and their arrows, the code cells, the scale and trigger helpers.</summary>
     public class HomeTests : EngineTest
     {
         /// <summary>The carousel's choice that sits in the middle.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 7: the Settings screen (kept in PlayerPrefs) and TuneUp's colour codes.</summary>
+    /// <summary>The Settings screen (kept in PlayerPrefs) and TuneUp's colour codes.</summary>
     public class SettingsTests : EngineTest
     {
         static bool On(string toggle) { return Find(toggle).GetComponent<UIToggle>().value; }
