@@ -84,7 +84,7 @@ namespace _FirebaseImpl.REST
             Action<AuthResult, AuthError> onComplete)
         {
             SignOut();
-            CallPasswordUserAuth("/signupNewUser", email, password, onComplete);
+            CallPasswordUserAuth(WebHack.SignUpNewUserEndpoint, email, password, onComplete);
         }
 
         public void SendPasswordResetEmail(string email, System.Action<AuthError> onComplete)
@@ -120,7 +120,7 @@ namespace _FirebaseImpl.REST
             Action<AuthResult, AuthError> onComplete)
         {
             SignOut();
-            CallPasswordUserAuth("/verifyPassword", email, password, onComplete);
+            CallPasswordUserAuth(WebHack.VerifyPasswordEndpoint, email, password, onComplete);
         }
 
         public void SignOut()

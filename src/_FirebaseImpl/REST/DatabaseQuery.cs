@@ -4,9 +4,6 @@ using System.Text;
 
 using EvFirebase;
 
-using OrdDict = System.Collections.Generic.Dictionary<string, object>;
-
-
 
 namespace _FirebaseImpl.REST
 {
@@ -351,8 +348,7 @@ namespace _FirebaseImpl.REST
 
                 if (valueChangeEvents != null)
                 {
-                    IDataSnapshot snapshot = new DataSnapshot(Path.Key, cachedDataObject.Value);
-                    valueChangeEvents(snapshot);
+                    valueChangeEvents(new DataSnapshot(Path.Key, cachedDataObject.Value));
                 }
             }
             else if (message.Event == "cancel")
@@ -381,7 +377,7 @@ namespace _FirebaseImpl.REST
         // if returns true, then it fires a single value change of the initial syncing
         private bool SetupEventSourceHandledInitialValue()
         {
-            bool connectedBeforeAppStartup = false;
+            bool alreadyConnected = false;
             if (this.connectedToEventSource == false)
             {
                 EventSourceProxy eventSource;
@@ -411,7 +407,7 @@ namespace _FirebaseImpl.REST
                 {
                     // Joining a stream that is already connected: no new initial put will come, so
                     // the caller must fetch the starting value itself.
-                    connectedBeforeAppStartup = eventSource.IsConnected;
+                    alreadyConnected = eventSource.IsConnected;
                 }
 
                 // Each subscription adds two to the proxy ref count, one for errors and one for
@@ -424,9 +420,9 @@ namespace _FirebaseImpl.REST
             {
                 // Already subscribed: a handler added after the stream connected fetches the
                 // starting value itself.
-                connectedBeforeAppStartup = eventSources[QueryId].IsConnected;
+                alreadyConnected = eventSources[QueryId].IsConnected;
             }
-            return connectedBeforeAppStartup == false;
+            return alreadyConnected == false;
         }
 
         // This is called when an OnValue events get removed, this will release the event source
@@ -447,7 +443,7 @@ namespace _FirebaseImpl.REST
 
         private static ResultOfUpdate ParseChangeMessage(string json)
         {
-            OrdDict parsed = EvFirebase.MiniJSON.Json.Deserialize(json) as OrdDict;
+            System.Collections.Generic.Dictionary<string, object> parsed = EvFirebase.MiniJSON.Json.Deserialize(json) as System.Collections.Generic.Dictionary<string, object>;
 
             ResultOfUpdate result = new ResultOfUpdate();
             // Throws if the message is not a JSON object with a path key.

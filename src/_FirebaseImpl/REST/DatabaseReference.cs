@@ -39,8 +39,7 @@ namespace _FirebaseImpl.REST
 
         public IDatabaseReference Child(string path)
         {
-            var p2 = this.Path.Child(path);
-            return new DatabaseReference(this.AppInst, p2);
+            return new DatabaseReference(this.AppInst, this.Path.Child(path));
         }
 
         public IOnDisconnect OnDisconnect { get { return new OnDisconnect(this); } }

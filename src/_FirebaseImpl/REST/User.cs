@@ -78,8 +78,8 @@ namespace _FirebaseImpl.REST
         public void SetProviderId(string providerId)
         {
             var valid = false;
-            foreach (var providerInfo in providerInfo)
-                if (providerInfo.providerId == providerId)
+            foreach (var provider in providerInfo)
+                if (provider.providerId == providerId)
                 {
                     valid = true;
                     break;
@@ -166,7 +166,7 @@ namespace _FirebaseImpl.REST
 
             var requestBody = Json.Serialize(body);
 
-            Http.Request(Http.Methods.POST, WebHack.BaseFirebaseAuthUrl + "/getAccountInfo", requestBody, headers,
+            Http.Request(Http.Methods.POST, WebHack.BaseFirebaseAuthUrl + WebHack.GetAccountInfo, requestBody, headers,
                 result =>
                 {
                     if (result.Success)
