@@ -471,23 +471,22 @@ namespace _FirebaseImpl.Google
             add {
                 if (childListenersRegistered) {
                     // Fake some child add events for the current state.
-                    var OnChildChangeTemp = value;
                     // A late subscriber missed the earlier Added events. It gets one synthetic
                     // Added per current child, with an empty previous name, and joins
                     // onChildChange only after that. On a read error, it joins without the
                     // synthetic events. Removed before the read completes, it gets nothing.
                     pendingListeners.Add(value);
                     SingleValueChange((snap, err) => {
-                        if (!pendingListeners.Remove(OnChildChangeTemp))
+                        if (!pendingListeners.Remove(value))
                             return;
                         if (err == null) {
                             foreach (var child in snap.Children) {
-								OnChildChangeTemp(DatabaseChildUpdateTypes.Added, child, string.Empty);
+								value(DatabaseChildUpdateTypes.Added, child, string.Empty);
                             }
                         }
                         // Still need to add part after we get this single value
                         // listener completed.
-						onChildChange += OnChildChangeTemp;
+						onChildChange += value;
                     });
                 } else {
                     // Google complains if you append two of the same listeners,
@@ -513,15 +512,14 @@ namespace _FirebaseImpl.Google
                 // read fails, snap is null and it is still passed on.
                 if (valueListenersRegistered) {
                     // Fake an initial value event for the new listener.
-                    var OnValueChangeTemp = value;
                     pendingListeners.Add(value);
                     SingleValueChange((snap, err) => {
-                        if (!pendingListeners.Remove(OnValueChangeTemp))
+                        if (!pendingListeners.Remove(value))
                             return;
-                        OnValueChangeTemp(snap);
+                        value(snap);
                         // Still need to add part after we get this single value
                         // listener completed.
-                        onValueChange += OnValueChangeTemp;
+                        onValueChange += value;
                     });
                 } else {
                     // Google complains if you append two of the same listeners,

@@ -41,7 +41,7 @@ namespace  _FirebaseImpl.Google
 		private class Checker : MonoBehaviour 
 		{
 			private Queue<Action> tempQueue = new Queue<Action>();
-			private List<int> timedOutTasks = new List<int>(); // per-frame temp storage
+			private List<int> timedOutEntryKeys = new List<int>(); // per-frame temp storage
 
 			private void Awake() 
 			{
@@ -53,23 +53,23 @@ namespace  _FirebaseImpl.Google
 			{
 				var now = DateTime.Now;
 
-				lock (actionsByTaskHash) {	
-					foreach(var kv in actionsByTaskHash) {
+				lock (actionsByEntryKey) {	
+					foreach(var kv in actionsByEntryKey) {
 						// timed out			
 						if (kv.Value.TimeOutTime < now) {
 							lock (queuedActions) {
 								queuedActions.Enqueue(kv.Value.Action);
 							}
-							timedOutTasks.Add(kv.Key);	
+							timedOutEntryKeys.Add(kv.Key);	
 						}
 					}
 					// Removal happens after enumeration because the dictionary can't change while
 					// it is being iterated.
-					foreach (var h in timedOutTasks) {
-						actionsByTaskHash.Remove(h);
+					foreach (var entryKey in timedOutEntryKeys) {
+						actionsByEntryKey.Remove(entryKey);
 					}
 				}
-				timedOutTasks.Clear();
+				timedOutEntryKeys.Clear();
 
 				// there is a potential deadlock issue for single locking
 				lock (queuedActions) {
@@ -102,25 +102,25 @@ namespace  _FirebaseImpl.Google
 			if (timeOut > 0) 
 			{
 				// Each registration has an entry of its own, so every continuation on one task runs.
-				var hash = System.Threading.Interlocked.Increment(ref lastEntryKey);
+				var entryKey = System.Threading.Interlocked.Increment(ref lastEntryKey);
 				var ae = new ActionEntry()
 				{
 					Action = continueWith,
 					TimeOutTime = DateTime.Now + new TimeSpan(0, 0, timeOut)
 				};
 
-				lock (actionsByTaskHash) {
-					actionsByTaskHash[hash] = ae;
+				lock (actionsByEntryKey) {
+					actionsByEntryKey[entryKey] = ae;
 				}
 
 				task.ContinueWith((t)=> 
 				{
-					lock (actionsByTaskHash) {
+					lock (actionsByEntryKey) {
 						ActionEntry v;
 						// Whichever of completion or timeout removes the entry first enqueues the
 						// action, so it runs once.
-						if (actionsByTaskHash.TryGetValue(hash, out v)) {
-							actionsByTaskHash.Remove(hash);
+						if (actionsByEntryKey.TryGetValue(entryKey, out v)) {
+							actionsByEntryKey.Remove(entryKey);
 							lock (queuedActions) {
 								queuedActions.Enqueue(v.Action);
 							}
@@ -139,10 +139,10 @@ namespace  _FirebaseImpl.Google
 		}	
 
 		/// <summary>
-		/// Lock order is always actionsByTaskHash, then queuedActions.
+		/// Lock order is always actionsByEntryKey, then queuedActions.
 		/// </summary>
 		private static Queue<Action> queuedActions = new Queue<Action>();
-		private static Dictionary<int, ActionEntry> actionsByTaskHash = new Dictionary<int, ActionEntry>();
+		private static Dictionary<int, ActionEntry> actionsByEntryKey = new Dictionary<int, ActionEntry>();
 		private static int lastEntryKey;
 	}
 }
