@@ -183,8 +183,8 @@ namespace Jalvavel.Ozobase
 					{
 						try
 						{
-							string cyr = Security.Decrypt(snap.DeserializeObject<string>(), EncryptionHash);
-							var parsed = JsonUtility.FromJson<ChildUsernameOptions>(cyr);
+							string json = Security.Decrypt(snap.DeserializeObject<string>(), EncryptionHash);
+							var parsed = JsonUtility.FromJson<ChildUsernameOptions>(json);
 							// If any of the three lists is missing, the callback gets null for all
 							// of them, never a partial set.
 							if (string.IsNullOrEmpty(parsed.first) ||

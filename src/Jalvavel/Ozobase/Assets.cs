@@ -36,17 +36,17 @@ namespace Jalvavel.Ozobase {
                                     if (dirInfoError == null)
                                     {
                                         // An upload with no files leaves no listing at all.
-                                        var dirIds = dirInfoSnapshot.DeserializeObject<Dictionary<string, DirInfo>>() ?? new Dictionary<string, DirInfo>();
+                                        var dirInfos = dirInfoSnapshot.DeserializeObject<Dictionary<string, DirInfo>>() ?? new Dictionary<string, DirInfo>();
                                         // The counter is shared by every directory read that is
                                         // still outstanding. It starts at the directory count so
                                         // that onFinish fires only once the last one has been
                                         // accounted for, or at once when there is none.
-                                        var counter = new Counter { Count = dirIds.Count };
+                                        var counter = new Counter { Count = dirInfos.Count };
                                         if (counter.Count == 0 && onFinish != null)
                                         {
                                             onFinish(Errors.None);
                                         }
-                                        foreach (var kvp in dirIds)
+                                        foreach (var kvp in dirInfos)
                                         {
                                             if (shouldGrabFileInfosForDirectory(kvp.Value))
                                             {
@@ -226,8 +226,8 @@ namespace Jalvavel.Ozobase {
                 {
                     if (error == null)
                     {
-                        var dic = JsonConvert.DeserializeObject<Dictionary<string, FileInfo>>(snapshot.JsonValue);
-                        foreach (var entry in dic)
+                        var fileInfos = JsonConvert.DeserializeObject<Dictionary<string, FileInfo>>(snapshot.JsonValue);
+                        foreach (var entry in fileInfos)
                         {
                             var fileInfo = entry.Value;
                             fileInfo.id = entry.Key;
@@ -263,9 +263,9 @@ namespace Jalvavel.Ozobase {
         public void Upload(string srcDir, uint crcFileMaxBlockSize, bool generateHdrFiles, ParseMetadata parseMetadata, Action<string> onComplete)
         {
             srcDir = Path.GetFullPath(srcDir);
-            var alltypes = Directory.GetFiles(srcDir, "*", SearchOption.AllDirectories);
+            var filePaths = Directory.GetFiles(srcDir, "*", SearchOption.AllDirectories);
             var dirFiles = new Dictionary<string, List<FilePair>>();
-            foreach (var filePath in alltypes)
+            foreach (var filePath in filePaths)
             {
                 var ext = Path.GetExtension(filePath);
                 // This indexes [0] of the file name, so it assumes a non-empty name.

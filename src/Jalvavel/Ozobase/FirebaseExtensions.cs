@@ -24,8 +24,7 @@ namespace Jalvavel.Ozobase
             if (!ds.Exists)
                 return default(T);
 
-            var obj = JsonConvert.DeserializeObject<T>(ds.JsonValue);
-            return obj;
+            return JsonConvert.DeserializeObject<T>(ds.JsonValue);
         }
     }
 
@@ -270,7 +269,7 @@ namespace Jalvavel.Ozobase
                 Action = action;
                 Key = key;
                 this.query = query;
-                this.query.OnChildChange += HandleValueChange;
+                this.query.OnChildChange += HandleChildChange;
             }
 
             public Action<DatabaseChildUpdateTypes, string, T, string> Action { get; private set; }
@@ -280,13 +279,13 @@ namespace Jalvavel.Ozobase
             {
                 if (query != null)
                 {
-                    query.OnChildChange -= HandleValueChange;
+                    query.OnChildChange -= HandleChildChange;
                     query = null;
                     Action = null;
                 }
             }
 
-            void HandleValueChange(DatabaseChildUpdateTypes updateType, IDataSnapshot snapshot, string prevChildKey)
+            void HandleChildChange(DatabaseChildUpdateTypes updateType, IDataSnapshot snapshot, string prevChildKey)
             {
                 Action(updateType, snapshot.Key, snapshot.DeserializeObject<T>(), prevChildKey);
             }

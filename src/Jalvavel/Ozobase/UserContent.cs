@@ -178,10 +178,10 @@ namespace Jalvavel.Ozobase
 
         public void Fetch(string contentId, Action<byte[]> onComplete)
         {
-            DataRef(contentId).Child("binary").SingleValueChangeIfConnected((rf, err)=>
+            DataRef(contentId).Child("binary").SingleValueChangeIfConnected((snap, err)=>
             {
                 // onComplete is always called here, with null on an error or a missing binary.
-                var binary = (err != null) ? null : rf.DeserializeObject<string>();
+                var binary = (err != null) ? null : snap.DeserializeObject<string>();
                 onComplete((binary == null) ? null : Convert.FromBase64String(binary));
             });
         }
