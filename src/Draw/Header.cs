@@ -81,19 +81,19 @@ public class Header : BaseSceneController {
         HeaderSkip skip = FindObjectOfType<HeaderSkip>();
         if (skip)
         {
-            GameObject obj = skip.gameObject;
+            GameObject skipObject = skip.gameObject;
             
             if (skip.buttonsToPress.Count > 0)
             {
-                obj.name = skip.buttonsToPress[0];
-                this.ButtonClicked(obj);
+                skipObject.name = skip.buttonsToPress[0];
+                this.ButtonClicked(skipObject);
                 skip.buttonsToPress.RemoveAt(0);
                 
                 StartCoroutine(Skip());
             }
             else
             {
-                Destroy(obj);
+                Destroy(skipObject);
                 skipping = false;
             }
         }
@@ -440,11 +440,11 @@ public class Header : BaseSceneController {
             Texture tex = Resources.Load("T" + name) as Texture;
             if (tex)
             {
-                GameObject panelObject = TitleLabel.gameObject;
+                GameObject labelObject = TitleLabel.gameObject;
 
-                if (panelObject)
+                if (labelObject)
                 {
-                    UITexture label = panelObject.GetComponent<UITexture>();
+                    UITexture label = labelObject.GetComponent<UITexture>();
 
                     // Scale is saved and restored so MakePixelPerfect only resizes the texture and
                     // keeps the set scale.
@@ -554,19 +554,19 @@ public class Header : BaseSceneController {
     public void OnMazeSelection(GameObject clickedBtn)
     {
         int count = clickedBtn.transform.parent.childCount;
-        Transform selectedTransform;
+        Transform child;
 
         for (int i = 0; i < count; i++)
         {
-            selectedTransform = clickedBtn.transform.parent.GetChild(i);
+            child = clickedBtn.transform.parent.GetChild(i);
 
-            if (selectedTransform.gameObject == clickedBtn)
+            if (child.gameObject == clickedBtn)
             {
-                selectedTransform.GetComponent<UIButton>().normalSprite = selectedTransform.GetComponent<UIButton>().pressedSprite;
+                child.GetComponent<UIButton>().normalSprite = child.GetComponent<UIButton>().pressedSprite;
             }
             else
             {
-                selectedTransform.GetComponent<UIButton>().normalSprite = selectedTransform.GetComponent<UIButton>().disabledSprite;
+                child.GetComponent<UIButton>().normalSprite = child.GetComponent<UIButton>().disabledSprite;
             }
         }
     }
@@ -575,7 +575,7 @@ public class Header : BaseSceneController {
     /// Reads the player count from the leading number in the object name, for example "4_Button"
     /// gives 4. An odd count disables Go and plays the cell delete animation at index 0.
     /// </summary>
-    void HideFlower(GameObject obj)
+    void HideFlower(GameObject button)
     {
         GameObject goButtonObj = GameObject.Find("GoButton");
         if (goButtonObj == null)
@@ -583,13 +583,13 @@ public class Header : BaseSceneController {
             return;
         }
 
-        UIButton goButtonObject = goButtonObj.GetComponent<UIButton>();
-        if (goButtonObject == null)
+        UIButton goButton = goButtonObj.GetComponent<UIButton>();
+        if (goButton == null)
         {
             return; // gobutton object not found
         }
 
-        string[] split = obj.name.Split('_');
+        string[] split = button.name.Split('_');
         // Throws if the name does not start with a number.
         noOfPlayersSelected = Convert.ToInt32(split[0]);
 
@@ -597,12 +597,12 @@ public class Header : BaseSceneController {
         // go button should be disabled
         if (this.noOfPlayersSelected % 2 != 0)
         {
-            goButtonObject.SetState(UIButtonColor.State.Disabled, true);
+            goButton.SetState(UIButtonColor.State.Disabled, true);
             scrollController.PlayDeleteCellAnimation(0);
         }
         else
         {
-            goButtonObject.SetState(UIButtonColor.State.Normal, true);
+            goButton.SetState(UIButtonColor.State.Normal, true);
             scrollController.PlayInsertCellAnimation(0);
         }
     }

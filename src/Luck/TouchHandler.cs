@@ -145,16 +145,16 @@ namespace Luck
 			}
 			else
 			{
-				Touch[] touch = Input.touches;
+				Touch[] touches = Input.touches;
 				
 				duration = Time.time - touchStartTime;
 				
 				deltaMove = (currMousePos - prevMousePos);
 				
-				for(int i = 0; i < touch.Length; i++)
+				for(int i = 0; i < touches.Length; i++)
 				{
 					// Only the last touch in the array is tracked.
-					if(i == (touch.Length - 1))
+					if(i == (touches.Length - 1))
 					{
 						currMousePos = Input.GetTouch(i).position;
 						
