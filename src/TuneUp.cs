@@ -53,9 +53,7 @@ public class TuneUp : MonoBehaviour {
     float screen_size_in_inches() {
         float wi = Screen.width / Screen.dpi;
         float hi = Screen.height / Screen.dpi;
-        float d = Mathf.Sqrt(wi * wi + hi * hi);
-
-        return d;
+        return Mathf.Sqrt(wi * wi + hi * hi);
     }
 
     // This hides all of the tuneup buttons, unselects all of the outer buttons, and hides the inner choices
