@@ -88,8 +88,8 @@ public class WordFilter : MonoBehaviour
                     var result = JsonConvert.DeserializeObject<Filtered>(www.text);
                     Elog<WordFilter>.Spam(result.replacement);
 
-                    var wasFiltered = result.replacement.Equals(strToTest) ? Results.Passed : Results.Filtered;
-                    onResult(wasFiltered, result.replacement);
+                    var outcome = result.replacement.Equals(strToTest) ? Results.Passed : Results.Filtered;
+                    onResult(outcome, result.replacement);
                 }
                 catch
                 {
